@@ -36,7 +36,7 @@ public sealed class ExcelDataSource : IDataSource
     /// </summary>
     public ExcelDataSource(FileConnectionSettings settings)
     {
-        if (settings.Type != FileType.Excel)
+        if (settings.Type != DataSourceType.Excel)
             throw new ArgumentException("Settings must be for Excel type.", nameof(settings));
         _filePath = settings.FilePath;
     }
@@ -284,9 +284,9 @@ public sealed class ExcelDataSource : IDataSource
         int index = 0;
         for (int i = 0; i < columnPart.Length; i++)
         {
-            index = index * 26 + (char.ToUpperInvariant(columnPart[i]) - 'A');
+            index = index * 26 + (char.ToUpperInvariant(columnPart[i]) - 'A' + 1);
         }
-        return index;
+        return index - 1;
     }
 
     private void EnsureConnected()

@@ -40,7 +40,7 @@ public sealed class DetectionOptions
     /// <summary>
     /// Gets or sets the default column options.
     /// </summary>
-    public ColumnOptions DefaultColumnOptions { get; set; } = ColumnOptions.Default;
+    public ColumnOptions DefaultColumnOptions { get; set; } = Preprocessing.ColumnOptions.Default;
     /// <summary>
     /// Gets or sets the enable parallel processing.
     /// </summary>
@@ -111,6 +111,6 @@ public sealed class DetectionOptions
     {
         Threshold = 0.7,
         UsePhoneticMatching = true,
-        DefaultColumnOptions = ColumnOptions.ForNames
+        DefaultColumnOptions = Preprocessing.ColumnOptions.ForNames
     };
 }
