@@ -14,7 +14,7 @@ fi
 
 # PostgreSQL: a test database and user on 127.0.0.1.
 cluster=$(pg_lsclusters -h | awk 'NR==1 {print $1" "$2}')
-pg_ctlcluster $cluster start 2>/dev/null || true
+pg_ctlcluster $cluster start >/dev/null 2>&1 || true
 until pg_isready -h 127.0.0.1 -q; do sleep 1; done
 su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
 DROP DATABASE IF EXISTS dalte_test;
@@ -37,7 +37,8 @@ SQL
 
 export DALTE_TEST_POSTGRES="${DALTE_TEST_POSTGRES:-Host=127.0.0.1;Port=5432;Database=dalte_test;Username=dalte;Password=dalte}"
 export DALTE_TEST_MYSQL="${DALTE_TEST_MYSQL:-Server=127.0.0.1;Port=3306;Database=dalte_test;User ID=dalte;Password=dalte}"
-export DALTE_TEST_ODBC="${DALTE_TEST_ODBC:-Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=dalte_test;Uid=dalte;Pwd=dalte;}"
+odbc_default="Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=dalte_test;Uid=dalte;Pwd=dalte;"
+export DALTE_TEST_ODBC="${DALTE_TEST_ODBC:-$odbc_default}"
 
 dotnet build DalteTec.sln -v q -nologo
 
