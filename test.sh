@@ -40,7 +40,8 @@ export DALTE_TEST_MYSQL="${DALTE_TEST_MYSQL:-Server=127.0.0.1;Port=3306;Database
 odbc_default="Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=dalte_test;Uid=dalte;Pwd=dalte;"
 export DALTE_TEST_ODBC="${DALTE_TEST_ODBC:-$odbc_default}"
 
-dotnet build DalteTec.sln -v q -nologo
+dotnet build tests/DalteTec.Tests -v q -nologo
+dotnet build stubs/LicenseServer -v q -nologo
 
 # Licence-server stand-in on https://127.0.0.1:5443 with a self-signed certificate that the tests trust.
 run="$root/.test-run"
@@ -57,6 +58,7 @@ trap 'kill $server 2>/dev/null || true' EXIT
 export SSL_CERT_FILE="$run/ca-bundle.crt"
 export DRAVITRA_BASEURL="https://127.0.0.1:5443"
 export DALTE_TEST_LICENSE_LOG="$run/license-server.log"
+export XDG_DATA_HOME="$run/app-data"
 until curl -s -o /dev/null --cacert "$run/server.crt" "$DRAVITRA_BASEURL/api/license"; do sleep 1; done
 
 dotnet test tests/DalteTec.Tests --no-build -nologo

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Microsoft.Extensions.DependencyInjection;
 using DalteTec.Core;
-using DalteTec.DataAccess.Services;
 using DalteTec.Desktop.Services;
 using DalteTec.Desktop.Views;
 using Velopack;
@@ -450,7 +449,7 @@ public partial class MainWindow : Window
 
         if (dialog.ShowDialog() == true)
         {
-            await LoadCsvFile(dialog.FileName);
+            await LoadCsvFileAsync(dialog.FileName);
         }
     }
 

@@ -189,10 +189,10 @@ public partial class MainWindow : Window
                     // a zero elapsed value is never displayed.
                     if (p.Phase == DetectionPhase.Comparing && p.Elapsed.TotalSeconds > 0)
                     {
-                        timingInfo = $" | Elapsed: {FormatDuration(p.Elapsed)}";
+                        timingInfo = $" | Elapsed: {FormatTimeSpan(p.Elapsed)}";
                         if (p.Remaining.HasValue)
                         {
-                            timingInfo += $" | Remaining: {FormatDuration(p.Remaining.Value)}";
+                            timingInfo += $" | Remaining: {FormatTimeSpan(p.Remaining.Value)}";
                         }
                     }
                     
@@ -457,9 +457,9 @@ public partial class MainWindow : Window
             if (includeNonDuplicates)
             {
                 // Check license for pro feature
-                if (_licenseService == null || _licenseService.GetLicenseStatus() != LicenseStatus.Active)
+                if (_licenseService == null || _licenseService.GetLicenseStatus() != LicenseStatus.Licensed)
                 {
-                    // A missing license service or any status other than Active turns the option
+                    // A missing license service or any status other than Licensed turns the option
                     // off for this run. The summary then reports False.
                     includeNonDuplicates = false; // Silently disable - user can enable via menu to see the message
                 }

@@ -216,7 +216,7 @@ namespace DalteTec.Desktop
             SqlPasswordBox = new PasswordBox();
             SqlTableComboBox = new ComboBox();
             SqlTableComboBox.SelectionChanged += OnSqlTableChanged;
-            BtnTestSqlConnection = CreateButton("Test Connection", OnTestSqlConnectionClicked);
+            BtnTestSqlConnection = CreateButton("Test Connection", BtnTestSqlConnection_Click);
             BtnCustomSql = CreateButton("Custom SQL...", OnCustomSqlClicked);
             SqlConnectionStatusLabel = new TextBlock();
             SqlServerConfigPanel = CreateConfigPanel(

@@ -117,21 +117,7 @@ namespace DalteTec.Desktop
                 state.SelectedSheet = _selectedSheet;
                 state.CsvDelimiter = _csvDelimiter;
                 state.AvailableColumns = _availableColumns.ToList();
-                state.ColumnConfigurations = _columnConfigurations.Select(c => new ColumnConfigState
-                {
-                    ColumnName = c.ColumnName,
-                    MatchMethod = (int)c.MatchMethod,
-                    DecimalPlaces = c.DecimalPlaces,
-                    Threshold = c.Threshold,
-                    Weight = c.Weight,
-                    LeftPadDigits = c.LeftPadDigits,
-                    Enabled = c.Enabled,
-                    IsPhoneticDefault = c.IsPhoneticDefault,
-                    IsNumericDefault = c.IsNumericDefault,
-                    IsDateDefault = c.IsDateDefault,
-                    IsBooleanDefault = c.IsBooleanDefault,
-                    IsIdDefault = c.IsIdDefault
-                }).ToList();
+                state.ColumnConfigurations = _columnConfigurations.Select(ColumnConfigurationToState).ToList();
                 state.SimilarityThreshold = (int)ThresholdSlider.Value;
                 state.OutputFormat = OutputCsvRadio.IsChecked == true ? "CSV" : "Excel";
                 state.IncludeExactMatches = IncludeExactMatchesCheckBox.IsChecked == true;
@@ -201,7 +187,7 @@ namespace DalteTec.Desktop
 
         #region Private Methods
 
-        private async void GoogleSheetsSheetComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async Task LoadGoogleSheetsColumns()
         {
             if (_isInitializing || GoogleSheetsSheetComboBox.SelectedItem == null)
                 return;
@@ -238,7 +224,7 @@ namespace DalteTec.Desktop
                 GoogleSheetsConnectionStatusLabel.Text = $"Ready - {_availableColumns.Count} column(s)";
                 GoogleSheetsConnectionStatusLabel.Foreground = (Brush)FindResource("SuccessBrush");
 
-                _columnConfigurations = _availableColumns.Select(c => new ColumnConfiguration { Column = c }).ToList();
+                _columnConfigurations = _availableColumns.Select(c => new ColumnConfiguration { ColumnName = c }).ToList();
                 UpdateStepStates();
                 _ = SaveCurrentStateAsync();
             }

@@ -1,6 +1,6 @@
 namespace DalteTec.Desktop
 {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : System.Windows.Window
     {
         private readonly System.IServiceProvider _serviceProvider;
         private readonly DalteTec.Desktop.Services.ILicenseClientService _licenseService;
@@ -15,7 +15,6 @@ namespace DalteTec.Desktop
         private bool _isInitializing = true;
         private string _lastResultsFilePath;
         private bool _hasResults;
-        private System.Threading.CancellationTokenSource _cancellationTokenSource;
         private string _sqlConnectionString;
         private string _sqlSelectedTable = "";
         private string _customSqlQuery;
@@ -41,105 +40,6 @@ namespace DalteTec.Desktop
         private DalteTec.Desktop.Services.DuplicateFinderResult _lastDedupeResult;
         private System.Collections.Generic.List<DalteTec.DataAccess.Abstractions.DataRecord> _lastDedupeRecords;
 
-        internal System.Windows.Controls.TextBlock TitleLabel;
-        internal System.Windows.Controls.Button LockIcon;
-        internal System.Windows.Controls.RadioButton DataSourceExcel;
-        internal System.Windows.Controls.RadioButton DataSourceCsv;
-        internal System.Windows.Controls.RadioButton DataSourceSqlServer;
-        internal System.Windows.Controls.RadioButton DataSourcePostgres;
-        internal System.Windows.Controls.RadioButton DataSourceAccess;
-        internal System.Windows.Controls.RadioButton DataSourceMySql;
-        internal System.Windows.Controls.RadioButton DataSourceSqlite;
-        internal System.Windows.Controls.RadioButton DataSourceOdbc;
-        internal System.Windows.Controls.RadioButton DataSourceGoogleSheets;
-        internal System.Windows.Controls.Border DataSourceConfigPanel;
-        internal System.Windows.Controls.StackPanel ExcelConfigPanel;
-        internal System.Windows.Controls.TextBlock ExcelFilePathLabel;
-        internal System.Windows.Controls.ComboBox ExcelSheetComboBox;
-        internal System.Windows.Controls.StackPanel CsvConfigPanel;
-        internal System.Windows.Controls.TextBlock CsvFilePathLabel;
-        internal System.Windows.Controls.ComboBox CsvDelimiterComboBox;
-        internal System.Windows.Controls.StackPanel SqlServerConfigPanel;
-        internal System.Windows.Controls.TextBox SqlServerNameTextBox;
-        internal System.Windows.Controls.TextBox SqlDatabaseTextBox;
-        internal System.Windows.Controls.ComboBox SqlAuthTypeComboBox;
-        internal System.Windows.Controls.TextBlock SqlUsernameLabel;
-        internal System.Windows.Controls.TextBox SqlUsernameTextBox;
-        internal System.Windows.Controls.TextBlock SqlPasswordLabel;
-        internal System.Windows.Controls.PasswordBox SqlPasswordBox;
-        internal System.Windows.Controls.ComboBox SqlTableComboBox;
-        internal System.Windows.Controls.Button BtnTestSqlConnection;
-        internal System.Windows.Controls.Button BtnCustomSql;
-        internal System.Windows.Controls.TextBlock SqlConnectionStatusLabel;
-        internal System.Windows.Controls.StackPanel PostgresConfigPanel;
-        internal System.Windows.Controls.TextBox PgHostTextBox;
-        internal System.Windows.Controls.TextBox PgPortTextBox;
-        internal System.Windows.Controls.TextBox PgDatabaseTextBox;
-        internal System.Windows.Controls.TextBox PgUsernameTextBox;
-        internal System.Windows.Controls.PasswordBox PgPasswordBox;
-        internal System.Windows.Controls.ComboBox PgTableComboBox;
-        internal System.Windows.Controls.Button BtnTestPgConnection;
-        internal System.Windows.Controls.Button BtnPgCustomSql;
-        internal System.Windows.Controls.TextBlock PgConnectionStatusLabel;
-        internal System.Windows.Controls.StackPanel AccessConfigPanel;
-        internal System.Windows.Controls.TextBlock AccessFilePathLabel;
-        internal System.Windows.Controls.ComboBox AccessTableComboBox;
-        internal System.Windows.Controls.Button BtnAccessCustomSql;
-        internal System.Windows.Controls.TextBlock AccessConnectionStatusLabel;
-        internal System.Windows.Controls.StackPanel MySqlConfigPanel;
-        internal System.Windows.Controls.TextBox MySqlHostTextBox;
-        internal System.Windows.Controls.TextBox MySqlPortTextBox;
-        internal System.Windows.Controls.TextBox MySqlDatabaseTextBox;
-        internal System.Windows.Controls.TextBox MySqlUsernameTextBox;
-        internal System.Windows.Controls.PasswordBox MySqlPasswordBox;
-        internal System.Windows.Controls.ComboBox MySqlTableComboBox;
-        internal System.Windows.Controls.Button BtnTestMySqlConnection;
-        internal System.Windows.Controls.Button BtnMySqlCustomSql;
-        internal System.Windows.Controls.TextBlock MySqlConnectionStatusLabel;
-        internal System.Windows.Controls.StackPanel SqliteConfigPanel;
-        internal System.Windows.Controls.TextBlock SqliteFilePathLabel;
-        internal System.Windows.Controls.ComboBox SqliteTableComboBox;
-        internal System.Windows.Controls.Button BtnSqliteCustomSql;
-        internal System.Windows.Controls.TextBlock SqliteConnectionStatusLabel;
-        internal System.Windows.Controls.StackPanel OdbcConfigPanel;
-        internal System.Windows.Controls.TextBox OdbcConnectionStringTextBox;
-        internal System.Windows.Controls.ComboBox OdbcTableComboBox;
-        internal System.Windows.Controls.Button BtnTestOdbcConnection;
-        internal System.Windows.Controls.Button BtnOdbcCustomSql;
-        internal System.Windows.Controls.TextBlock OdbcConnectionStatusLabel;
-        internal System.Windows.Controls.StackPanel GoogleSheetsConfigPanel;
-        internal System.Windows.Controls.TextBox GoogleSheetsUrlTextBox;
-        internal System.Windows.Controls.ComboBox GoogleSheetsSheetComboBox;
-        internal System.Windows.Controls.Button BtnConnectGoogleSheetsPublic;
-        internal System.Windows.Controls.Button BtnConnectGoogleSheetsOAuth;
-        internal System.Windows.Controls.TextBlock GoogleSheetsConnectionStatusLabel;
-        internal System.Windows.Controls.StackPanel OtherConfigPanel;
-        internal System.Windows.Controls.TextBlock SelectedFileLabel;
-        internal System.Windows.Controls.Border Step2Border;
-        internal System.Windows.Controls.Button BtnConfigureColumns;
-        internal System.Windows.Controls.TextBlock ColumnsConfiguredLabel;
-        internal System.Windows.Controls.Border Step3Border;
-        internal System.Windows.Controls.Slider ThresholdSlider;
-        internal System.Windows.Controls.TextBlock ThresholdLabel;
-        internal System.Windows.Controls.Button BtnAdvancedOptions;
-        internal System.Windows.Controls.CheckBox IncludeExactMatchesCheckBox;
-        internal System.Windows.Controls.TextBlock AdvancedOptionsLabel;
-        internal System.Windows.Controls.Border Step4Border;
-        internal System.Windows.Controls.RadioButton OutputExcelRadio;
-        internal System.Windows.Controls.RadioButton OutputCsvRadio;
-        internal System.Windows.Controls.Border Step5Border;
-        internal System.Windows.Controls.Button BtnFindDuplicates;
-        internal System.Windows.Controls.Button BtnOpenResults;
-        internal System.Windows.Controls.Button BtnReviewDuplicates;
-        internal System.Windows.Controls.Button BtnCancel;
-        internal System.Windows.Controls.Button BtnReset;
-        internal System.Windows.Controls.StackPanel ProgressPanel;
-        internal System.Windows.Controls.TextBlock ProgressLabel;
-        internal System.Windows.Controls.ProgressBar ProcessingProgressBar;
-        internal System.Windows.Controls.TextBlock StatusMessageLabel;
-        internal System.Windows.Controls.Border ResultsPanel;
-        internal System.Windows.Controls.TextBlock ResultsSummaryLabel;
-        private bool _contentLoaded;
 
         public MainWindow(System.IServiceProvider serviceProvider)
         {

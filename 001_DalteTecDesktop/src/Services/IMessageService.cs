@@ -18,5 +18,5 @@ public interface IMessageService
     void AddError(string message);
     IReadOnlyList<AppMessage> GetMessages();
     void ClearMessages();
-    (int errorCount, int warningCount, int infoCount) GetMessageCounts();
+    (int info, int warning, int error) GetMessageCounts();
 }

@@ -5,6 +5,7 @@ using Microsoft.Data.Sqlite;
 using DalteTec.DataAccess;
 using DalteTec.DataAccess.Abstractions;
 using DalteTec.Desktop.Models;
+using DalteTec.Core.Logic;
 
 namespace DalteTec.Desktop.Services;
 

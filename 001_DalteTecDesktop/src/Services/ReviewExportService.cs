@@ -92,11 +92,7 @@ public class ReviewExportService : IReviewExportService
                 headers,
                 rows,
                 sheetName: "Deduplicated",
-                columnWidths: null,
-                threshold: 0.7,
-                columnMappings: null,
-                scores: null,
-                freezeHeader: false);
+                threshold: 0.7);
         });
     }
 

@@ -2,9 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using DalteTec.Desktop.Models;
 using DalteTec.Desktop.Services;
-using DalteTec.Desktop.Services.Seltevan;
 using DalteTec.Desktop.ViewModels;
-using DalteTec.DataAccess.Models;
 using Microsoft.Win32;
 
 namespace DalteTec.Desktop.Views;

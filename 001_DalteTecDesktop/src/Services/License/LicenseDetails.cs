@@ -1,9 +1,4 @@
-using DalteTec.Core.Models;
-using DalteTec.Core.Common;
 using System.Security.Cryptography;
-using Velopack;
-using System.Windows;
-using Clipboard = System.Windows.Clipboard;
 
 namespace DalteTec.Desktop.Services.License;
 
