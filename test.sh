@@ -59,6 +59,7 @@ export SSL_CERT_FILE="$run/ca-bundle.crt"
 export DRAVITRA_BASEURL="https://127.0.0.1:5443"
 export DALTE_TEST_LICENSE_LOG="$run/license-server.log"
 export XDG_DATA_HOME="$run/app-data"
+mkdir -p "$XDG_DATA_HOME"
 until curl -s -o /dev/null --cacert "$run/server.crt" "$DRAVITRA_BASEURL/api/license"; do sleep 1; done
 
 dotnet test tests/DalteTec.Tests --no-build -nologo
