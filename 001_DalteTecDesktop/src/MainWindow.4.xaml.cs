@@ -396,7 +396,9 @@ public partial class MainWindow : Window
                 {
                     Groups = selectedGroups,
                     DuplicateGroupsFound = selectedGroups.Count,
-                    TotalDuplicateRecords = selectedGroups.Sum(g => g.Records.Count)
+                    TotalDuplicateRecords = selectedGroups.Sum(g => g.Records.Count),
+                    RecordsAfterFiltering = result.RecordsAfterFiltering,
+                    MatchPairs = result.MatchPairs
                 };
             }
 

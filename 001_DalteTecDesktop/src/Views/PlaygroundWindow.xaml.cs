@@ -48,102 +48,13 @@ namespace DalteTec.Desktop.Views
             }
 
             // Load word lists from config files
-            var wordLists = LoadWordLists(serviceProvider);
+            var wordLists = Desktop.Services.DuplicateFinder.LoadWordLists(serviceProvider);
             // The preprocessor is built once, so later edits to the word-list files only take
             // effect when the window is reopened.
             _preprocessor = new TextPreprocessor(wordLists);
 
             // Apply general search defaults
             ApplyGeneralSearchDefaults();
-        }
-
-        /// <summary>
-        /// Any list whose file is missing keeps the default from WordLists. An exception stops
-        /// loading at that step, skips Compile, and the partly filled lists are still returned.
-        /// </summary>
-        private WordLists LoadWordLists(IServiceProvider? serviceProvider)
-        {
-            var wordLists = new WordLists();
-
-            // Get data directory path
-            string dataDir;
-            if (serviceProvider != null)
-            {
-                var appStateService = serviceProvider.GetService(typeof(Desktop.Services.IAppStateService))
-                    as Desktop.Services.IAppStateService;
-                // If the app state service is not registered, this falls back to the same folder
-                // used when no provider is given.
-                dataDir = appStateService != null
-                    ? System.IO.Path.Combine(appStateService.GetAppDataDirectory(), "Data")
-                    : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                        "Contoso,Inc", "DalteTec", "Data");
-            }
-            else
-            {
-                dataDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "Contoso,Inc", "DalteTec", "Data");
-            }
-
-            try
-            {
-                // Load honorifics
-                var honorificsPath = System.IO.Path.Combine(dataDir, "honorific.txt");
-                if (System.IO.File.Exists(honorificsPath))
-                {
-                    var content = System.IO.File.ReadAllText(honorificsPath);
-                    // The file is split on commas, entries are trimmed and empty ones dropped; for
-                    // example " Mr, ,Dr " yields ["Mr", "Dr"].
-                    wordLists.Honorifics = content.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                }
-
-                // Load articles
-                var articlesPath = System.IO.Path.Combine(dataDir, "articles.txt");
-                if (System.IO.File.Exists(articlesPath))
-                {
-                    var content = System.IO.File.ReadAllText(articlesPath);
-                    wordLists.Articles = content.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                }
-
-                // Load custom words
-                var customPath = System.IO.Path.Combine(dataDir, "custom.txt");
-                if (System.IO.File.Exists(customPath))
-                {
-                    var content = System.IO.File.ReadAllText(customPath);
-                    // A blank custom file leaves CustomWords at its default rather than setting it
-                    // to an empty array.
-                    if (!string.IsNullOrWhiteSpace(content))
-                    {
-                        wordLists.CustomWords = content.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                    }
-                }
-
-                // Load synonyms
-                var synonymsPath = System.IO.Path.Combine(dataDir, "synonyms.txt");
-                if (System.IO.File.Exists(synonymsPath))
-                {
-                    var lines = System.IO.File.ReadAllLines(synonymsPath);
-                    // Synonyms and abbreviations are line-based, unlike the comma-separated word
-                    // files above.
-                    wordLists.LoadSynonymsFromLines(lines);
-                }
-
-                // Load address abbreviations
-                var abbreviationsPath = System.IO.Path.Combine(dataDir, "address_abbreviations.txt");
-                if (System.IO.File.Exists(abbreviationsPath))
-                {
-                    var lines = System.IO.File.ReadAllLines(abbreviationsPath);
-                    wordLists.LoadAddressAbbreviationsFromLines(lines);
-                }
-
-                // Compile word lists
-                wordLists.Compile();
-            }
-            catch
-            {
-                // Ignore errors loading word lists
-            }
-
-            return wordLists;
         }
 
         private void OnRemoveNumericsChecked(object sender, RoutedEventArgs e)
@@ -280,7 +191,7 @@ namespace DalteTec.Desktop.Views
 
             // Character constraint check
             var selectedConstraint = (CmbCharsToMatch.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "= 0";
-            var (constraintPassed, constraintMessage) = CheckCharConstraint(normalized1, normalized2, selectedConstraint);
+            var (constraintPassed, constraintMessage) = Desktop.Services.DuplicateFinder.CheckCharConstraint(normalized1, normalized2, selectedConstraint);
             LblCharConstraint.Text = constraintMessage;
             LblCharConstraint.Foreground = constraintPassed
                 ? (System.Windows.Media.Brush)FindResource("SuccessBrush")
@@ -289,68 +200,6 @@ namespace DalteTec.Desktop.Views
             // Update trigram display for debug mode
             TxtTrigrams1.Text = t1.Count > 0 ? string.Join(", ", t1.Select(t => $"[{t}]")) : "(no trigrams)";
             TxtTrigrams2.Text = t2.Count > 0 ? string.Join(", ", t2.Select(t => $"[{t}]")) : "(no trigrams)";
-        }
-
-        /// <summary>
-        /// Returns whether the leading-character rule holds plus a message for display. Both
-        /// arguments must be non-null.
-        /// </summary>
-        private (bool passed, string message) CheckCharConstraint(string val1, string val2, string constraint)
-        {
-            // Upper-casing lets the "All" and "None" combo items match the checks below.
-            constraint = constraint.Trim().ToUpperInvariant();
-
-            // "= 0" is caught here because the generic "=" branch only accepts n greater than 0.
-            if (constraint == "= 0" || constraint == "=0")
-            {
-                return (true, "No constraint (= 0)");
-            }
-
-            if (constraint == "ALL")
-            {
-                var passed = val1 == val2;
-                return (passed, passed ? "PASS: Values match exactly" : "FAIL: Values do not match exactly");
-            }
-
-            if (constraint == "NONE")
-            {
-                return (true, "PASS: No matching required");
-            }
-
-            // Parse "= N" (first N chars must match)
-            if (constraint.StartsWith("="))
-            {
-                var numPart = constraint.Substring(1).Trim();
-                if (int.TryParse(numPart, out int n) && n > 0)
-                {
-                    // A value shorter than n is compared whole. With n = 3, "ab" against "abc"
-                    // compares "ab" with "abc" and fails.
-                    var sub1 = val1.Length >= n ? val1.Substring(0, n) : val1;
-                    var sub2 = val2.Length >= n ? val2.Substring(0, n) : val2;
-                    var passed = sub1 == sub2;
-                    return (passed, passed
-                        ? $"PASS: First {n} chars match [{sub1}] = [{sub2}]"
-                        : $"FAIL: First {n} chars differ [{sub1}] != [{sub2}]");
-                }
-            }
-
-            // Parse "<> N" (first N chars must differ)
-            if (constraint.StartsWith("<>"))
-            {
-                var numPart = constraint.Substring(2).Trim();
-                if (int.TryParse(numPart, out int n) && n > 0)
-                {
-                    var sub1 = val1.Length >= n ? val1.Substring(0, n) : val1;
-                    var sub2 = val2.Length >= n ? val2.Substring(0, n) : val2;
-                    var passed = sub1 != sub2;
-                    return (passed, passed
-                        ? $"PASS: First {n} chars differ [{sub1}] != [{sub2}]"
-                        : $"FAIL: First {n} chars match [{sub1}] = [{sub2}]");
-                }
-            }
-
-            // Text that does not parse passes, so an unrecognized rule never blocks a match.
-            return (true, "Unknown constraint: " + constraint);
         }
 
         private void OnCloseClicked(object sender, RoutedEventArgs e)
