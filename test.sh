@@ -40,8 +40,7 @@ export DALTE_TEST_MYSQL="${DALTE_TEST_MYSQL:-Server=127.0.0.1;Port=3306;Database
 odbc_default="Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=dalte_test;Uid=dalte;Pwd=dalte;"
 export DALTE_TEST_ODBC="${DALTE_TEST_ODBC:-$odbc_default}"
 
-dotnet build tests/DalteTec.Tests -v q -nologo
-dotnet build stubs/LicenseServer -v q -nologo
+dotnet build DalteTec.sln -v q -nologo
 
 # Licence-server stand-in on https://127.0.0.1:5443 with a self-signed certificate that the tests trust.
 run="$root/.test-run"

@@ -207,8 +207,8 @@ namespace DalteTec.Desktop
             SqlServerNameTextBox = new TextBox();
             SqlDatabaseTextBox = new TextBox();
             SqlAuthTypeComboBox = new ComboBox();
-            SqlAuthTypeComboBox.Items.Add(new ComboBoxItem { Content = "Windows Authentication" });
-            SqlAuthTypeComboBox.Items.Add(new ComboBoxItem { Content = "SQL Server Authentication" });
+            SqlAuthTypeComboBox.Items.Add(new ComboBoxItem { Content = "Windows Authentication", Tag = "Windows" });
+            SqlAuthTypeComboBox.Items.Add(new ComboBoxItem { Content = "SQL Server Authentication", Tag = "SqlServer" });
             SqlAuthTypeComboBox.SelectedIndex = 0;
             SqlUsernameLabel = CreateCaption("Username");
             SqlUsernameTextBox = new TextBox();
@@ -382,7 +382,7 @@ namespace DalteTec.Desktop
             mainPanel.Children.Add(Step2Border);
 
             // Step 3: matching options
-            ThresholdSlider = new Slider();
+            ThresholdSlider = new Slider { Minimum = 0, Maximum = 100, Value = 80 };
             ThresholdLabel = new TextBlock();
             BtnAdvancedOptions = CreateButton("Advanced Options...", OnAdvancedOptionsClicked);
             IncludeExactMatchesCheckBox = new CheckBox { Content = "Include exact matches", Margin = new Thickness(0, 6, 0, 0) };
@@ -401,7 +401,7 @@ namespace DalteTec.Desktop
             IncludeExactMatchesCheckBox.Unchecked += OnIncludeExactMatchesChanged;
 
             // Step 4: output format
-            OutputExcelRadio = new RadioButton { Content = "Excel", GroupName = "OutputFormat", Margin = new Thickness(0, 0, 12, 0) };
+            OutputExcelRadio = new RadioButton { Content = "Excel", GroupName = "OutputFormat", IsChecked = true, Margin = new Thickness(0, 0, 12, 0) };
             OutputCsvRadio = new RadioButton { Content = "CSV", GroupName = "OutputFormat" };
             Step4Border = CreateStepBorder("4. Output format", CreateButtonRow(OutputExcelRadio, OutputCsvRadio));
             mainPanel.Children.Add(Step4Border);

@@ -36,6 +36,7 @@ namespace DalteTec.Desktop
         private string _googleSheetsSpreadsheetId;
         private string _googleSheetsSelectedSheet = "";
         private bool _googleSheetsIsPublic = true;
+        private string _googleSheetsCustomQuery;
         private string _currentReviewSessionId;
         private DalteTec.Desktop.Services.DuplicateFinderResult _lastDedupeResult;
         private System.Collections.Generic.List<DalteTec.DataAccess.Abstractions.DataRecord> _lastDedupeRecords;

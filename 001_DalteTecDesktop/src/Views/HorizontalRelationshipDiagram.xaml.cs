@@ -124,7 +124,7 @@ public partial class HorizontalRelationshipDiagram : UserControl
         // Calculate layout
         int numGroups = 1 + connectedGroupIds.Count;
         int maxRecords = _currentRecords.Count;
-        int maxConnectedRecords = _connectedGroupRecords != null ? _connectedGroupRecords.Values.Max(g => g.Count) : 0;
+        int maxConnectedRecords = _connectedGroupRecords != null ? _connectedGroupRecords.Values.Select(g => g.Count).DefaultIfEmpty(0).Max() : 0;
         int maxAllRecords = Math.Max(maxRecords, maxConnectedRecords);
 
         // With two connected groups: 3 * 460 + 50 = 1430 wide. With at most 5 records: 5 * 32 + 30

@@ -14,6 +14,12 @@ namespace DalteTec.Desktop.Views
     {
         private readonly string _connectionString;
         private readonly SqlEditorDatabaseType _databaseType;
+
+        /// <summary>
+        /// The file path in a connection string's Data Source, for the sources that take a file.
+        /// </summary>
+        private static string DataSourceOf(string connectionString) =>
+            new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connectionString }["Data Source"]?.ToString() ?? connectionString;
         private List<string> _columns = new List<string>();
 
         /// <summary>
@@ -219,7 +225,7 @@ namespace DalteTec.Desktop.Views
                         break;
 
                     case SqlEditorDatabaseType.Access:
-                        using (var accessDataSource = new AccessDataSource(_connectionString, null))
+                        using (var accessDataSource = new AccessDataSource(DataSourceOf(_connectionString), null))
                         {
                             await accessDataSource.ConnectAsync();
                             var result = await accessDataSource.TestQueryAsync(testQuery);
@@ -239,7 +245,7 @@ namespace DalteTec.Desktop.Views
                         break;
 
                     case SqlEditorDatabaseType.Sqlite:
-                        using (var sqliteDataSource = new SqliteDataSource(_connectionString, null))
+                        using (var sqliteDataSource = new SqliteDataSource(DataSourceOf(_connectionString), null))
                         {
                             await sqliteDataSource.ConnectAsync();
                             var result = await sqliteDataSource.TestQueryAsync(testQuery);
