@@ -242,7 +242,7 @@ public class ReviewDatabaseService : IReviewDatabaseService
     {
         await using var connection = await OpenAsync();
         var rows = await connection.QueryAsync<RecordRow>($"""
-            SELECT r.row_number AS RowNumber, m.group_id AS GroupId, COALESCE(m.match_score, 0) AS MatchScore,
+            SELECT r.row_number AS RowNumber, m.group_id AS GroupId, COALESCE(m.match_score, 0.0) AS MatchScore,
                 r.values_json AS ValuesJson, r.is_kept AS IsKept, g.reviewed_at AS ReviewedAt,
                 COALESCE(g.category, 'Singleton') AS Category
             {fromWhere}
