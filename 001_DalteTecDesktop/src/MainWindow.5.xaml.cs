@@ -382,8 +382,8 @@ namespace DalteTec.Desktop
             mainPanel.Children.Add(Step2Border);
 
             // Step 3: matching options
-            ThresholdSlider = new Slider { Minimum = 0, Maximum = 100, Value = 80 };
-            ThresholdLabel = new TextBlock();
+            ThresholdSlider = new Slider { Minimum = 0, Maximum = 100, Value = 80, TickFrequency = 1, IsSnapToTickEnabled = true };
+            ThresholdLabel = new TextBlock { Text = "80%" };
             BtnAdvancedOptions = CreateButton("Advanced Options...", OnAdvancedOptionsClicked);
             IncludeExactMatchesCheckBox = new CheckBox { Content = "Include exact matches", Margin = new Thickness(0, 6, 0, 0) };
             AdvancedOptionsLabel = new TextBlock();
