@@ -69,4 +69,19 @@ public class DesktopStateTests
         Assert.True(matchOnly.IsSearchColumn);
         Assert.True(matchOnly.EquateSynonyms);
     }
+
+    [Fact]
+    public void MessageLog_CountsEachSeverityAsSettingsReadsThem()
+    {
+        IMessageService messages = new MessageService();
+        messages.AddInfo("copied");
+        messages.AddWarning("missing resource");
+        messages.AddWarning("trial expired");
+        messages.AddError("failed");
+
+        var (info, warning, error) = messages.GetMessageCounts();
+
+        Assert.Equal((1, 2, 1), (info, warning, error));
+        Assert.Equal("missing resource", messages.GetMessages()[1].Message);
+    }
 }
