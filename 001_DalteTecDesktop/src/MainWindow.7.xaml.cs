@@ -233,9 +233,7 @@ public partial class MainWindow : Window
             if (session == null)
                 return;
             var progress = await reviewDatabase.GetProgressAsync(_currentReviewSessionId);
-            ResultsSummaryLabel.Text = session.Status == "completed"
-                ? $"Review exported: {progress.RecordsKept:N0} of {progress.TotalRecords:N0} records kept."
-                : $"Previous session: {session.NeedsReviewCount} groups to review ({progress.GroupsReviewed} reviewed). Click 'Review Duplicates' to continue.";
+            ResultsSummaryLabel.Text = $"Previous session: {session.NeedsReviewCount} groups to review ({progress.GroupsReviewed} reviewed). Click 'Review Duplicates' to continue.";
         }
         catch (Exception ex)
         {
