@@ -43,6 +43,15 @@ public class ReviewDatabaseService : IReviewDatabaseService
             session_id TEXT NOT NULL, row1 INTEGER NOT NULL, row2 INTEGER NOT NULL, score REAL NOT NULL);
         """;
 
+    /// <summary>The members of groups, each with its record and its group.</summary>
+    private const string GroupMembers = """
+
+        FROM group_members m
+        JOIN records r ON r.session_id = m.session_id AND r.row_number = m.row_number
+        JOIN groups g ON g.session_id = m.session_id AND g.group_id = m.group_id
+
+        """;
+
     private readonly string _connectionString;
     private bool _schemaCreated;
 
@@ -194,15 +203,11 @@ public class ReviewDatabaseService : IReviewDatabaseService
 
         // The preview shows the search columns of each group's best-scored record.
         var searchColumns = await GetSearchColumnNamesAsync(sessionId);
-        var firstRecords = (await QueryRecordsAsync("""
-            FROM group_members m
-            JOIN records r ON r.session_id = m.session_id AND r.row_number = m.row_number
-            JOIN groups g ON g.session_id = m.session_id AND g.group_id = m.group_id
-            WHERE m.session_id = @SessionId
-            ORDER BY m.group_id, m.match_score DESC, m.row_number
+        var firstRecords = (await QueryRecordsAsync(GroupMembers + """
+            WHERE m.session_id = @SessionId AND m.row_number = (SELECT x.row_number FROM group_members x
+                WHERE x.session_id = m.session_id AND x.group_id = m.group_id ORDER BY x.match_score DESC, x.row_number LIMIT 1)
             """, new { SessionId = sessionId }))
-            .GroupBy(r => r.GroupId!.Value)
-            .ToDictionary(r => r.Key, r => r.First());
+            .ToDictionary(r => r.GroupId!.Value);
         return groups.Select(g => new ReviewGroupSummary
         {
             GroupId = (int)g.GroupId,
@@ -220,10 +225,7 @@ public class ReviewDatabaseService : IReviewDatabaseService
             .Select(c => values.GetValueOrDefault(c, "")));
 
     public async Task<List<ReviewRecord>> GetRecordsInGroupAsync(string sessionId, int groupId) =>
-        await QueryRecordsAsync("""
-            FROM group_members m
-            JOIN records r ON r.session_id = m.session_id AND r.row_number = m.row_number
-            JOIN groups g ON g.session_id = m.session_id AND g.group_id = m.group_id
+        await QueryRecordsAsync(GroupMembers + """
             WHERE m.session_id = @SessionId AND m.group_id = @GroupId
             ORDER BY m.match_score DESC, m.row_number
             """, new { SessionId = sessionId, GroupId = groupId });
@@ -362,9 +364,7 @@ public class ReviewDatabaseService : IReviewDatabaseService
         var rows = await connection.QueryAsync<SearchRow>("""
             SELECT m.group_id AS GroupId, r.row_number AS RowNumber, r.values_json AS ValuesJson,
                 g.reviewed_at IS NOT NULL AS IsReviewed
-            FROM group_members m
-            JOIN records r ON r.session_id = m.session_id AND r.row_number = m.row_number
-            JOIN groups g ON g.session_id = m.session_id AND g.group_id = m.group_id
+            """ + GroupMembers + """
             WHERE m.session_id = @SessionId
             ORDER BY m.group_id, r.row_number
             """, new { SessionId = sessionId });
