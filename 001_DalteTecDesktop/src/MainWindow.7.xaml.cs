@@ -109,9 +109,8 @@ public partial class MainWindow : Window
     /// <summary>The folder for results files, under the app-data directory; made when missing.</summary>
     private string GetResultsDirectory()
     {
-        var baseDirectory = _appStateService?.GetAppDataDirectory()
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Seltevan,LLC", "SeltevanEcho");
-        return Directory.CreateDirectory(Path.Combine(baseDirectory, "Results")).FullName;
+        var appState = _appStateService ?? new AppStateService();
+        return Directory.CreateDirectory(Path.Combine(appState.GetAppDataDirectory(), "Results")).FullName;
     }
 
     private void OnPlaygroundClicked(object sender, RoutedEventArgs e)
