@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts what the tests need on a clean machine (PostgreSQL, MariaDB, unixODBC with
-# the PostgreSQL driver, the licence-server stand-in), then builds everything and runs every test.
+# the PostgreSQL driver, the stand-ins for the licence server and Google's Sheets servers), then
+# builds everything and runs every test.
 set -euo pipefail
 cd "$(dirname "$0")"
 root="$PWD"
@@ -42,23 +43,43 @@ export DALTE_TEST_ODBC="${DALTE_TEST_ODBC:-$odbc_default}"
 
 dotnet build DalteTec.sln -v q -nologo
 
-# Licence-server stand-in on https://127.0.0.1:5443 with a self-signed certificate that the tests trust.
+# The stand-ins for the licence server (https://127.0.0.1:5443) and for Google's Sheets servers
+# (HTTPS on 127.0.0.1:5444, reached through its proxy on 127.0.0.1:5480), with a self-signed
+# certificate for their names that the tests trust. Their ports must be free; the trap ends them.
 run="$root/.test-run"
 mkdir -p "$run"
 openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost \
-  -addext "subjectAltName=IP:127.0.0.1,DNS:localhost" \
+  -addext "subjectAltName=IP:127.0.0.1,DNS:localhost,DNS:docs.google.com,DNS:sheets.googleapis.com" \
   -keyout "$run/server.key" -out "$run/server.crt" 2>/dev/null
 cat /etc/ssl/certs/ca-certificates.crt "$run/server.crt" > "$run/ca-bundle.crt"
-pkill -f stubs/LicenseServer/bin 2>/dev/null || true
-Kestrel__Certificates__Default__Path="$run/server.crt" Kestrel__Certificates__Default__KeyPath="$run/server.key" \
-  dotnet stubs/LicenseServer/bin/Debug/net10.0/LicenseServer.dll --urls https://127.0.0.1:5443 > "$run/license-server.log" 2>&1 &
-server=$!
-trap 'kill $server 2>/dev/null || true' EXIT
+for port in 5443 5444 5480; do
+  if (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
+    echo "test.sh: port $port on 127.0.0.1 is taken; end what holds it and run again" >&2
+    exit 1
+  fi
+done
+export Kestrel__Certificates__Default__Path="$run/server.crt" Kestrel__Certificates__Default__KeyPath="$run/server.key"
+dotnet stubs/LicenseServer/bin/Debug/net10.0/LicenseServer.dll --urls https://127.0.0.1:5443 > "$run/license-server.log" 2>&1 &
+servers=($!)
+trap 'kill "${servers[@]}" 2>/dev/null || true' EXIT
+export DALTE_TEST_SHEETS_ID="1DalteTestContacts"
+dotnet stubs/GoogleSheetsServer/bin/Debug/net10.0/GoogleSheetsServer.dll --urls https://127.0.0.1:5444 \
+  --proxy 127.0.0.1:5480 --id "$DALTE_TEST_SHEETS_ID" --sheets "$root/tests/DalteTec.Tests/GoogleSheets/Contacts" \
+  > "$run/google-server.log" 2>&1 &
+servers+=($!)
 export SSL_CERT_FILE="$run/ca-bundle.crt"
 export DRAVITRA_BASEURL="https://127.0.0.1:5443"
 export DALTE_TEST_LICENSE_LOG="$run/license-server.log"
 export XDG_DATA_HOME="$run/app-data"
 mkdir -p "$XDG_DATA_HOME"
-until curl -s -o /dev/null --cacert "$run/server.crt" "$DRAVITRA_BASEURL/api/license"; do sleep 1; done
+until curl -s -o /dev/null --cacert "$run/server.crt" "$DRAVITRA_BASEURL/api/license" &&
+      curl -s -o /dev/null --cacert "$run/server.crt" --proxy http://127.0.0.1:5480 https://docs.google.com/; do
+  for pid in "${servers[@]}"; do
+    kill -0 "$pid" 2>/dev/null || { echo "test.sh: a stand-in ended:" >&2; cat "$run"/*.log >&2; exit 1; }
+  done
+  sleep 1
+done
+# Google's hosts go through the stand-in's proxy; this machine's own addresses do not.
+export HTTPS_PROXY="http://127.0.0.1:5480" NO_PROXY="127.0.0.1,localhost"
 
 dotnet test tests/DalteTec.Tests --no-build -nologo

@@ -389,7 +389,9 @@ public partial class MainWindow : Window
 
             GoogleSheetsSheetComboBox.IsEnabled = true;
             // There is no placeholder in this list, so selecting index 0 fires
-            // OnGoogleSheetsSheetChanged and loads the first sheet's columns right away.
+            // OnGoogleSheetsSheetChanged and loads the first sheet's columns right away; the
+            // previous sheet name is cleared so that a first sheet of the same name is read too.
+            _googleSheetsSelectedSheet = "";
             GoogleSheetsSheetComboBox.SelectedIndex = 0;
 
             GoogleSheetsConnectionStatusLabel.Text =
@@ -471,6 +473,7 @@ public partial class MainWindow : Window
             }
 
             GoogleSheetsSheetComboBox.IsEnabled = true;
+            _googleSheetsSelectedSheet = "";
             GoogleSheetsSheetComboBox.SelectedIndex = 0;
 
             GoogleSheetsConnectionStatusLabel.Text =
@@ -546,8 +549,8 @@ public partial class MainWindow : Window
             // Tag is preferred and Content is the fallback. Both hold the sheet name as the items
             // are created above.
             var selectedSheet = item.Tag?.ToString() ?? item.Content?.ToString();
-            // The sheet is reloaded only when the name differs from the last one loaded. After a
-            // reconnect, selecting the same sheet name at index 0 does not read its columns again.
+            // The sheet is reloaded only when the name differs from the last one loaded; the
+            // connect handlers clear that name, so a new spreadsheet's first sheet is always read.
             if (!string.IsNullOrEmpty(selectedSheet) && selectedSheet != _googleSheetsSelectedSheet)
             {
                 _googleSheetsSelectedSheet = selectedSheet;

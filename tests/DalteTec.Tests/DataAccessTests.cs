@@ -1,8 +1,12 @@
 using System.Data.Common;
 using System.Data.Odbc;
+using System.Net;
 using DalteTec.DataAccess.Abstractions;
 using DalteTec.DataAccess.Sources;
 using DalteTec.DataAccess.Writers;
+using Google;
+using Google.Apis.Auth.OAuth2.Responses;
+using Google.Apis.Util.Store;
 using Microsoft.Data.Sqlite;
 using MySqlConnection = MySqlConnector.MySqlConnection;
 using Npgsql;
@@ -131,5 +135,44 @@ public class DataAccessTests
 
         using var notConnected = new PostgresDataSource(Env("DALTE_TEST_POSTGRES"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => notConnected.ReadRecordsAsync("people_pg"));
+    }
+
+    /// <summary>A token store holding a current token for "user", so that sign-in needs no browser.</summary>
+    private static async Task<string> SignedInTokenStore()
+    {
+        var path = TempPath("-tokens");
+        await new FileDataStore(path, true).StoreAsync("user", new TokenResponse
+        {
+            AccessToken = "access", RefreshToken = "refresh", ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow
+        });
+        return path;
+    }
+
+    [Fact]
+    public async Task GoogleSheets_ReadsSpreadsheetPubliclyAndSignedIn()
+    {
+        var url = $"https://docs.google.com/spreadsheets/d/{Env("DALTE_TEST_SHEETS_ID")}/edit#gid=0";
+        using var shared = GoogleSheetsDataSource.CreatePublic(url);
+        using var signedIn = GoogleSheetsDataSource.CreateWithOAuth(url, "client-id", "client-secret", await SignedInTokenStore());
+        foreach (var source in new[] { shared, signedIn })
+        {
+            await ReadsTheTable(source, "People");
+            Assert.Equal(new[] { "People", "Places" }, await source.GetTablesAsync());
+            Assert.Equal("Contacts", source.Name);
+        }
+    }
+
+    [Fact]
+    public async Task GoogleSheets_UnknownSpreadsheetFails()
+    {
+        using var shared = GoogleSheetsDataSource.CreatePublic("unknown-sheet");
+        await shared.ConnectAsync();
+        var notShared = await Assert.ThrowsAsync<HttpRequestException>(() => shared.GetColumnsAsync("Sheet1"));
+        Assert.Equal(HttpStatusCode.NotFound, notShared.StatusCode);
+
+        using var signedIn = GoogleSheetsDataSource.CreateWithOAuth("unknown-sheet", "client-id", "client-secret", await SignedInTokenStore());
+        var notFound = await Assert.ThrowsAsync<GoogleApiException>(() => signedIn.ConnectAsync());
+        Assert.Equal(HttpStatusCode.NotFound, notFound.HttpStatusCode);
+        Assert.False(signedIn.IsConnected);
     }
 }
