@@ -1,3 +1,4 @@
+using DalteTec.Core.Detection;
 using DalteTec.DataAccess.Abstractions;
 using DalteTec.DataAccess.Sources;
 using DalteTec.DataAccess.Writers;
@@ -92,6 +93,25 @@ public class DuplicateFinderTests
 
         Assert.Equal(new[] { new[] { 1, 2, 3 } }, RowSets(transitive));
         Assert.Equal(new[] { new[] { 1, 2 }, new[] { 1, 2, 3 }, new[] { 2, 3 } }, RowSets(direct));
+    }
+
+    private sealed class Reports : List<DetectionProgress>, IProgress<DetectionProgress>
+    {
+        public void Report(DetectionProgress value) => Add(value);
+    }
+
+    [Fact]
+    public async Task Progress_PassesOnPreprocessingAtEveryNthRecordAndTheLast()
+    {
+        var records = await ReadCsv(Enumerable.Range(1, 250).Select(i => $"Person {i},Leeds").ToArray());
+        var services = Services();
+        (await services.GetRequiredService<IAppStateService>().GetStateAsync()).ReportEveryRecords = 100;
+        var reports = new Reports();
+
+        await new DuplicateFinder(services).FindDuplicatesAsync(records, Columns(), 0.8, 1, reports, CancellationToken.None);
+
+        Assert.Equal(new long[] { 100, 200, 250 }, reports.Where(p => p.Phase == DetectionPhase.Preprocessing).Select(p => p.Processed));
+        Assert.Contains(reports, p => p.Phase == DetectionPhase.Comparing);
     }
 
     [Fact]

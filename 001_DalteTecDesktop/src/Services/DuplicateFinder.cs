@@ -31,7 +31,8 @@ public class DuplicateFinder
         CancellationToken cancellationToken)
     {
         var appStateService = _serviceProvider?.GetService(typeof(IAppStateService)) as IAppStateService;
-        var transitive = appStateService == null || (await appStateService.GetStateAsync()).UseTransitiveGrouping;
+        var state = appStateService == null ? new AppState() : await appStateService.GetStateAsync();
+        var transitive = state.UseTransitiveGrouping;
 
         var searchColumns = columnConfigs.Where(c => c.IsSearchColumn || c.IsMatchOnly).ToList();
         var outputColumns = columnConfigs.Where(c => c.IsOutput).Select(c => c.ColumnName).ToList();
@@ -59,7 +60,7 @@ public class DuplicateFinder
             MatchingColumns = searchColumns.Select(c => c.ColumnName).ToList(),
             ColumnOptions = columnOptions,
             WordLists = wordLists,
-            Progress = progress,
+            Progress = progress == null ? null : new EveryNthRecordProgress(progress, state.ReportEveryRecords),
             CancellationToken = cancellationToken
         };
 
@@ -123,6 +124,29 @@ public class DuplicateFinder
         result.DuplicateGroupsFound = result.Groups.Count;
         result.TotalDuplicateRecords = result.Groups.Sum(g => g.Records.Count);
         return result;
+    }
+
+    /// <summary>
+    /// Passes on Core's preprocessing reports only at every N-th record (the "Report progress
+    /// every N records" setting) and at the last one; Core reports the comparing phase sparingly
+    /// itself, so those pass as they come.
+    /// </summary>
+    private sealed class EveryNthRecordProgress : IProgress<DetectionProgress>
+    {
+        private readonly IProgress<DetectionProgress> _progress;
+        private readonly int _every;
+
+        public EveryNthRecordProgress(IProgress<DetectionProgress> progress, int every)
+        {
+            _progress = progress;
+            _every = every;
+        }
+
+        public void Report(DetectionProgress value)
+        {
+            if (value.Phase != DetectionPhase.Preprocessing || value.Processed % _every == 0 || value.Processed == value.Total)
+                _progress.Report(value);
+        }
     }
 
     private static void AddNeighbour(Dictionary<int, Dictionary<int, double>> neighbours, int row, int other, double score)
