@@ -351,8 +351,7 @@ namespace DalteTec.Desktop
                 GoogleSheetsConnectionStatusLabel);
 
             // Other
-            SelectedFileLabel = new TextBlock();
-            OtherConfigPanel = CreateConfigPanel(SelectedFileLabel);
+            OtherConfigPanel = CreateConfigPanel();
 
             var configPanels = new StackPanel();
             configPanels.Children.Add(ExcelConfigPanel);
@@ -370,6 +369,9 @@ namespace DalteTec.Desktop
             var step1Content = new StackPanel();
             step1Content.Children.Add(dataSourceRow);
             step1Content.Children.Add(DataSourceConfigPanel);
+            // The status line sits below the config panels, so it shows with every source.
+            SelectedFileLabel = new TextBlock { Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
+            step1Content.Children.Add(SelectedFileLabel);
             mainPanel.Children.Add(CreateStepBorder("1. Select data source", step1Content));
 
             // Step 2: columns
@@ -412,6 +414,11 @@ namespace DalteTec.Desktop
             BtnReviewDuplicates = CreateButton("Review Duplicates", OnReviewDuplicatesClicked);
             BtnCancel = CreateButton("Cancel", OnCancelClicked);
             BtnReset = CreateButton("Reset", OnResetClicked);
+            // Open Results, Review Duplicates and Cancel show only once a run or a restored
+            // session gives them something to act on.
+            BtnOpenResults.Visibility = Visibility.Collapsed;
+            BtnReviewDuplicates.Visibility = Visibility.Collapsed;
+            BtnCancel.Visibility = Visibility.Collapsed;
 
             ProgressLabel = new TextBlock();
             ProcessingProgressBar = new ProgressBar { Height = 16, Margin = new Thickness(0, 4, 0, 0) };
@@ -431,6 +438,11 @@ namespace DalteTec.Desktop
             step5Content.Children.Add(ResultsPanel);
             Step5Border = CreateStepBorder("5. Find duplicates", step5Content);
             mainPanel.Children.Add(Step5Border);
+
+            // With no source loaded, steps 2 to 5 start disabled, as ResetFileSelection leaves them.
+            Step2Border.Opacity = 0.5;
+            Step2Border.IsEnabled = false;
+            UpdateStepStates();
 
             Content = new ScrollViewer
             {

@@ -259,6 +259,24 @@ namespace DalteTec.Desktop
                 // Database connection fields are restored even when no file source was restored.
                 // Passwords are not among the restored fields.
                 this.RestoreDatabaseSettings(state);
+                // A saved database source is ticked and its panel shown with the fields restored
+                // above. _isInitializing is still set, so ticking it resets none of them.
+                (System.Windows.Controls.RadioButton option, System.Windows.Controls.StackPanel panel) database = state.FileType switch
+                {
+                    "SQLSERVER" => (this.DataSourceSqlServer, this.SqlServerConfigPanel),
+                    "POSTGRES" => (this.DataSourcePostgres, this.PostgresConfigPanel),
+                    "ACCESS" => (this.DataSourceAccess, this.AccessConfigPanel),
+                    "MYSQL" => (this.DataSourceMySql, this.MySqlConfigPanel),
+                    "SQLITE" => (this.DataSourceSqlite, this.SqliteConfigPanel),
+                    "ODBC" => (this.DataSourceOdbc, this.OdbcConfigPanel),
+                    _ => default
+                };
+                if (database.option != null)
+                {
+                    this._fileType = state.FileType;
+                    database.option.IsChecked = new bool?(true);
+                    database.panel.Visibility = System.Windows.Visibility.Visible;
+                }
                 // A saved Google Sheets source replaces whatever the file branch above set. It
                 // takes back _fileType and _availableColumns and hides the Excel and CSV panels.
                 // This branch is reached only when the saved type is "GOOGLESHEETS", so in
