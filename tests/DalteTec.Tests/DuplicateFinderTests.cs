@@ -120,7 +120,7 @@ public class DuplicateFinderTests
         var services = Services();
         var dataDir = Path.Combine(services.GetRequiredService<IAppStateService>().GetAppDataDirectory(), "Data");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "synonyms.txt"), Path.Combine(dataDir, "synonyms.txt"), true);
-        // App's merge appends a missing default to a comma-separated list as a new line.
+        // App's merge appends a missing default as a new line.
         File.WriteAllText(Path.Combine(dataDir, "honorific.txt"),
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "honorific.txt")) + "\nBaron");
         var records = await ReadCsv("Bob Jones,Leeds", "Robert Jones,York", "Baron Smith,Leeds", "Smith,York");

@@ -275,8 +275,8 @@ public class DuplicateFinder
             if (System.IO.File.Exists(synonymsPath))
             {
                 var lines = System.IO.File.ReadAllLines(synonymsPath);
-                // Synonyms and abbreviations are line-based, unlike the comma-separated word
-                // files above.
+                // Synonyms and abbreviations are read line by line; the word files above are
+                // also split on commas.
                 wordLists.LoadSynonymsFromLines(lines);
             }
 
