@@ -61,7 +61,7 @@ done
 export Kestrel__Certificates__Default__Path="$run/server.crt" Kestrel__Certificates__Default__KeyPath="$run/server.key"
 dotnet stubs/LicenseServer/bin/Debug/net10.0/LicenseServer.dll --urls https://127.0.0.1:5443 > "$run/license-server.log" 2>&1 &
 servers=($!)
-trap 'kill "${servers[@]}" 2>/dev/null; wait' EXIT
+trap 'kill "${servers[@]}" 2>/dev/null; wait "${servers[@]}"' EXIT
 export DALTE_TEST_SHEETS_ID="1DalteTestContacts"
 dotnet stubs/GoogleSheetsServer/bin/Debug/net10.0/GoogleSheetsServer.dll --urls https://127.0.0.1:5444 \
   --proxy 127.0.0.1:5480 --id "$DALTE_TEST_SHEETS_ID" --sheets "$root/tests/DalteTec.Tests/GoogleSheets/Contacts" \
