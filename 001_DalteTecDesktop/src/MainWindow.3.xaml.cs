@@ -88,8 +88,9 @@ public partial class MainWindow : Window
         }
 
         // The editor receives a connection string built from the stored path, because
-        // SqlEditorWindow takes a connection string for every database type.
-        var connectionString = $"Data Source={_sqliteFilePath}";
+        // SqlEditorWindow takes a connection string for every database type. The builder quotes a
+        // path containing ';' or '='.
+        var connectionString = new System.Data.Common.DbConnectionStringBuilder { ["Data Source"] = _sqliteFilePath }.ConnectionString;
         var sqlEditor = new SqlEditorWindow(connectionString, _sqliteCustomSqlQuery, SqlEditorDatabaseType.Sqlite);
         sqlEditor.Owner = this;
         

@@ -216,6 +216,11 @@ public partial class MainWindow : Window
                 progress,
                 cancellationToken);
 
+            // Build set of all duplicate record row numbers, before exact-match groups are dropped,
+            // so that their records are not written as non-duplicates
+            var duplicateRecordNumbers = new HashSet<int>(
+                result.Groups.SelectMany(g => g.Records.Select(r => r.RowNumber)));
+
             // Filter out exact matches if not enabled
             if (IncludeExactMatchesCheckBox.IsChecked != true)
             {
@@ -469,10 +474,6 @@ public partial class MainWindow : Window
             int nonDuplicateCount = 0;
             if (includeNonDuplicates && records != null)
             {
-                // Build set of all duplicate record row numbers
-                var duplicateRecordNumbers = new HashSet<int>(
-                    result.Groups.SelectMany(g => g.Records.Select(r => r.RowNumber)));
-
                 // Find non-duplicate records
                 var nonDuplicateRecords = new List<(int rowNum, DataRecord record)>();
                 for (int i = 0; i < records.Count; i++)
@@ -661,9 +662,9 @@ public partial class MainWindow : Window
                 // CSV output
                 var csvPath = _lastResultsFilePath!;
                 var csvLines = new List<string>();
-                // Headers are quoted but not escaped. The header text is fixed here or comes from
+                // Headers are quoted and escaped like the data fields, since they can come from
                 // column names.
-                csvLines.Add(string.Join(",", headers.Select(h => $"\"{h}\"")));
+                csvLines.Add(string.Join(",", headers.Select(h => $"\"{h.Replace("\"", "\"\"")}\"")));
                 foreach (var row in rows)
                 {
                     // Every field is quoted, and embedded quotes are doubled as CSV requires, so

@@ -52,7 +52,17 @@ namespace DalteTec.Desktop
                     return;
                 }
 
-                connectionString = $"Server={server};Database={database};User Id={username};Password={password};TrustServerCertificate=True;Connect Timeout=10;";
+                // DbConnectionStringBuilder quotes values as needed, so a password containing ';'
+                // or '=' stays one value.
+                connectionString = new System.Data.Common.DbConnectionStringBuilder
+                {
+                    ["Server"] = server,
+                    ["Database"] = database,
+                    ["User Id"] = username,
+                    ["Password"] = password,
+                    ["TrustServerCertificate"] = "True",
+                    ["Connect Timeout"] = "10"
+                }.ConnectionString;
             }
 
             BtnTestSqlConnection.IsEnabled = false;

@@ -421,9 +421,13 @@ public partial class MainWindow
             return;
         }
 
-        // Built from the stored path by plain interpolation for the editor; it is not the string
-        // AccessDataSource is constructed with.
-        var connectionString = $"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={_accessFilePath};";
+        // Built from the stored path for the editor, which reads the path back from Data Source;
+        // the builder quotes a path containing ';' or '='.
+        var connectionString = new DbConnectionStringBuilder
+        {
+            ["Provider"] = "Microsoft.ACE.OLEDB.12.0",
+            ["Data Source"] = _accessFilePath
+        }.ConnectionString;
         var sqlEditor = new SqlEditorWindow(connectionString, _accessCustomSqlQuery, SqlEditorDatabaseType.Access);
         sqlEditor.Owner = this;
 

@@ -331,8 +331,8 @@ public partial class HorizontalRelationshipDiagram : UserControl
 
         DiagramCanvas.Children.Add(path);
 
-        // Draw arrowhead at target (right side)
-        DrawArrowhead(endX, endY, leftToRight ? 0 : 180, brush);
+        // Draw arrowhead at target (right side); the line always ends there heading right
+        DrawArrowhead(endX, endY, 0, brush);
     }
 
     private void DrawArrowhead(double x, double y, double angle, Brush brush)

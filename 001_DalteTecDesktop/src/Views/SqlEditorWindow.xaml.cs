@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using DalteTec.DataAccess.Sources;
@@ -184,14 +185,10 @@ namespace DalteTec.Desktop.Views
 
             // Check for dangerous keywords
             var upperQuery = query.ToUpperInvariant();
-            // The keywords are matched with a trailing space, so a keyword followed by a newline,
-            // tab or parenthesis does not match. Any word ending in one of these, such as a column
-            // named LASTUPDATE followed by a space, is rejected.
-            if (upperQuery.Contains("INSERT ") || upperQuery.Contains("UPDATE ") ||
-                upperQuery.Contains("DELETE ") || upperQuery.Contains("DROP ") ||
-                upperQuery.Contains("TRUNCATE ") || upperQuery.Contains("ALTER ") ||
-                upperQuery.Contains("CREATE ") || upperQuery.Contains("EXEC ") ||
-                upperQuery.Contains("EXECUTE "))
+            // The keywords are matched as whole words, whatever follows them, so a column such as
+            // LAST_UPDATE or LASTUPDATE is not taken for one.
+            if (Regex.IsMatch(upperQuery,
+                @"\b(INSERT|UPDATE|DELETE|DROP|TRUNCATE|ALTER|CREATE|EXEC|EXECUTE)\b"))
             {
                 QueryStatusLabel.Text = "Only SELECT queries are allowed.";
                 QueryStatusLabel.Foreground = (System.Windows.Media.Brush)FindResource("DangerBrush");
@@ -338,7 +335,9 @@ namespace DalteTec.Desktop.Views
                 {
                     // This gives "SELECT TOP 1 ..." for server, file and driver types alike,
                     // because every type that is not in the LIMIT group falls into this branch.
-                    return query.Insert(selectIndex + 6, " TOP 1");
+                    // TOP follows DISTINCT, as in "SELECT DISTINCT TOP 1 ...".
+                    var distinct = Regex.Match(query[(selectIndex + 6)..], @"^\s+DISTINCT\b", RegexOptions.IgnoreCase);
+                    return query.Insert(selectIndex + 6 + (distinct.Success ? distinct.Length : 0), " TOP 1");
                 }
                 // This return is not reachable from the test handler, which already requires the
                 // query to start with SELECT.
