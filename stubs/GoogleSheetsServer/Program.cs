@@ -39,7 +39,8 @@ app.MapGet("/v4/spreadsheets/{id}", (string id, HttpRequest request) => Refuse(i
     {
         spreadsheetId,
         properties = new { title },
-        sheets = sheets.Select(s => new { properties = new { title = s.Key, gridProperties = new { rowCount = s.Value.Rows.Count } } })
+        // A sheet's grid is larger than its data, as a new Google sheet's 1000 rows are.
+        sheets = sheets.Select(s => new { properties = new { title = s.Key, gridProperties = new { rowCount = Math.Max(1000, s.Value.Rows.Count) } } })
     }));
 
 // A range is a sheet name, quoted or not, optionally followed by rows such as !1:1.

@@ -59,6 +59,13 @@ public class DataAccessTests
         await File.WriteAllLinesAsync(path, new[] { string.Join(';', Columns) }.Concat(Rows.Select(r => string.Join(';', r))));
         using var source = new CsvDataSource(path, ';');
         await ReadsTheTable(source, Path.GetFileName(path));
+
+        await File.WriteAllLinesAsync(path, Rows.Select(r => string.Join(',', r)));
+        using var headerless = new CsvDataSource(path, hasHeaderRow: false);
+        await headerless.ConnectAsync();
+        Assert.Equal(new[] { "Column1", "Column2", "Column3" }, await headerless.GetColumnsAsync(headerless.Name));
+        Assert.Equal(2, await headerless.GetRecordCountAsync(headerless.Name));
+        Assert.Equal("John Smith", (await headerless.ReadRecordsAsync(headerless.Name))[0].GetString("Column2"));
     }
 
     [Fact]
@@ -114,6 +121,24 @@ public class DataAccessTests
 
         Assert.Equal(1, (await source.TestQueryAsync("SELECT name FROM people_my WHERE city = 'York'")).RecordCount);
         Assert.Equal("Leeds", (await source.ExecuteCustomQueryAsync("SELECT city FROM people_my WHERE id = 1")).Single().GetString("city"));
+    }
+
+    [Fact]
+    public async Task MariaDb_CountKeepsTheSettingsTimeout()
+    {
+        await using (var connection = new MySqlConnection(Env("DALTE_TEST_MYSQL")))
+        {
+            await connection.OpenAsync();
+            var command = connection.CreateCommand();
+            command.CommandText = "CREATE OR REPLACE VIEW slow_my AS SELECT SLEEP(3) AS pause";
+            await command.ExecuteNonQueryAsync();
+        }
+        using var source = new MySqlDataSource(new DatabaseConnectionSettings(DataSourceType.MySql)
+        {
+            ConnectionString = Env("DALTE_TEST_MYSQL"), CommandTimeoutSeconds = 1
+        });
+        await source.ConnectAsync();
+        await Assert.ThrowsAsync<MySqlConnector.MySqlException>(() => source.GetRecordCountAsync("slow_my"));
     }
 
     [Fact]

@@ -21,14 +21,14 @@ public sealed class DatabaseConnectionSettings : ConnectionSettings
     /// <summary>
     /// Initializes a new instance of the <see cref="DatabaseConnectionSettings"/> class.
     /// </summary>
-    /// <param name="type">The database type (SqlServer, PostgreSql, Access, or Odbc).</param>
+    /// <param name="type">The database type (SqlServer, PostgreSql, MySql, Sqlite, Access, or Odbc).</param>
     /// <exception cref="ArgumentException">If the type is not a database type.</exception>
     public DatabaseConnectionSettings(DataSourceType type)
     {
-        // Only these four database types are accepted. MySql and Sqlite are database kinds in the
-        // enum but are rejected here. Type has no setter, so it cannot change after construction.
-        if (type is not (DataSourceType.SqlServer or DataSourceType.PostgreSql
-            or DataSourceType.Access or DataSourceType.Odbc))
+        // Only the database types are accepted, each of which has a source that takes these
+        // settings. Type has no setter, so it cannot change after construction.
+        if (type is not (DataSourceType.SqlServer or DataSourceType.PostgreSql or DataSourceType.MySql
+            or DataSourceType.Sqlite or DataSourceType.Access or DataSourceType.Odbc))
         {
             throw new ArgumentException("DatabaseConnectionSettings only supports database types.", nameof(type));
         }

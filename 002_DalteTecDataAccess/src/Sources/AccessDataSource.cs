@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using System.Data.OleDb;
 using Dapper;
 using DalteTec.DataAccess.Abstractions;
@@ -31,9 +32,8 @@ public sealed class AccessDataSource : IDataSource
     {
         ArgumentNullException.ThrowIfNull(filePath);
 
-        // The path is placed in the string as is, so a path containing ';' would split into extra
-        // connection-string keys.
-        _connectionString = $"Provider={"Microsoft.ACE.OLEDB.12.0"};Data Source={filePath};";
+        // The builder quotes the path, so a path containing ';' or '=' stays one value.
+        _connectionString = new DbConnectionStringBuilder { ["Provider"] = "Microsoft.ACE.OLEDB.12.0", ["Data Source"] = filePath }.ConnectionString;
         Name = displayName ?? Path.GetFileName(filePath);
         // This constructor always uses a 30-second command timeout; only the settings constructor
         // lets callers choose it.
@@ -58,8 +58,8 @@ public sealed class AccessDataSource : IDataSource
     /// <inheritdoc />
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
-        // A second ConnectAsync call replaces the field without closing or disposing the
-        // connection it held before.
+        // A second ConnectAsync call closes and disposes the connection it held before.
+        await DisconnectAsync(cancellationToken);
         _connection = new OleDbConnection(_connectionString);
         await _connection.OpenAsync(cancellationToken);
     }
@@ -164,10 +164,9 @@ public sealed class AccessDataSource : IDataSource
         EnsureConnected();
 
         var sql = $"SELECT COUNT(*) FROM {QuoteIdentifier(tableName)}";
-        // Unlike the queries, this count uses the provider's default timeout instead of
-        // _commandTimeout.
         return await _connection!.ExecuteScalarAsync<int>(new CommandDefinition(
             sql,
+            commandTimeout: _commandTimeout,
             cancellationToken: cancellationToken));
     }
 

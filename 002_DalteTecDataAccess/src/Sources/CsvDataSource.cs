@@ -75,11 +75,13 @@ public sealed class CsvDataSource : IDataSource
             throw new FileNotFoundException($"CSV file not found: {_filePath}");
         }
 
+        // Calling ConnectAsync again first deletes the earlier temp copy.
+        DisconnectAsync(cancellationToken);
+
         // Copy file to temp to avoid locking
         _tempFilePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.csv");
         // The copy is a snapshot taken at connect time, so edits to the source file later are not
-        // seen until the next ConnectAsync. Calling ConnectAsync again leaves the earlier temp
-        // file behind.
+        // seen until the next ConnectAsync.
         File.Copy(_filePath, _tempFilePath, overwrite: true);
 
         _isConnected = true;
@@ -125,11 +127,12 @@ public sealed class CsvDataSource : IDataSource
         using var csv = new CsvReader(reader, _configuration);
 
         await csv.ReadAsync();
-        // When HasHeaderRecord is false, the first data row is still taken as the header and so is
-        // left out of every read and count.
-        csv.ReadHeader();
+        // When HasHeaderRecord is false, the first row is data: the columns are named Column1,
+        // Column2, ... after its fields, and the reads and counts below start at it.
+        if (_configuration.HasHeaderRecord)
+            csv.ReadHeader();
         // A cached result is returned even if the caller asks for another table name.
-        _headers = csv.HeaderRecord ?? Array.Empty<string>();
+        _headers = csv.HeaderRecord ?? Enumerable.Range(1, csv.Parser.Count).Select(i => $"Column{i}").ToArray();
 
         return _headers;
     }
@@ -159,9 +162,12 @@ public sealed class CsvDataSource : IDataSource
         using var reader = new StreamReader(_tempFilePath!, Encoding.UTF8);
         using var csv = new CsvReader(reader, _configuration);
 
-        await csv.ReadAsync();
-        csv.ReadHeader();
-        var headers = csv.HeaderRecord ?? Array.Empty<string>();
+        if (_configuration.HasHeaderRecord)
+        {
+            await csv.ReadAsync();
+            csv.ReadHeader();
+        }
+        var headers = csv.HeaderRecord ?? (await GetColumnsAsync(tableName, cancellationToken)).ToArray();
         _headers = headers;
 
         while (await csv.ReadAsync())
@@ -207,9 +213,12 @@ public sealed class CsvDataSource : IDataSource
         using var reader = new StreamReader(_tempFilePath!, Encoding.UTF8);
         using var csv = new CsvReader(reader, _configuration);
 
-        await csv.ReadAsync();
-        csv.ReadHeader();
-        var headers = csv.HeaderRecord ?? Array.Empty<string>();
+        if (_configuration.HasHeaderRecord)
+        {
+            await csv.ReadAsync();
+            csv.ReadHeader();
+        }
+        var headers = csv.HeaderRecord ?? (await GetColumnsAsync(tableName, cancellationToken)).ToArray();
         _headers = headers;
 
         // A total of -1 means unknown; the real total is only reported at the end.
@@ -255,10 +264,13 @@ public sealed class CsvDataSource : IDataSource
         using var reader = new StreamReader(_tempFilePath!, Encoding.UTF8);
         using var csv = new CsvReader(reader, _configuration);
 
-        await csv.ReadAsync();
         // The header row is skipped so that it is not counted; e.g. a file with a header and 3
         // data lines gives 3.
-        csv.ReadHeader();
+        if (_configuration.HasHeaderRecord)
+        {
+            await csv.ReadAsync();
+            csv.ReadHeader();
+        }
 
         while (await csv.ReadAsync())
         {

@@ -552,9 +552,8 @@ public sealed class GoogleSheetsDataSource : IDataSource
             return 0;
         }
 
-        // Subtract 1 for header row
-        var rowCount = sheet.Properties.GridProperties.RowCount.GetValueOrDefault(1);
-        return Math.Max(0, rowCount - 1);
+        // The grid's row count takes in its empty rows too, so the data rows are read and counted
+        return (await ReadRecordsAsync(tableName, cancellationToken)).Count;
     }
 
     private string GetPublicCsvUrl(string sheetName)

@@ -45,7 +45,8 @@ public sealed class MySqlDataSource : IDataSource
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
         // A fresh connection is created on each call, so the source can be reconnected after
-        // DisconnectAsync has cleared it.
+        // DisconnectAsync has cleared it; an earlier open connection is closed first.
+        await DisconnectAsync(cancellationToken);
         _connection = new MySqlConnection(_connectionString);
         await _connection.OpenAsync(cancellationToken);
     }
@@ -127,7 +128,7 @@ public sealed class MySqlDataSource : IDataSource
 
         var sql = $"SELECT COUNT(*) FROM {QuoteIdentifier(tableName)}";
         return await _connection!.ExecuteScalarAsync<int>(
-            new CommandDefinition(sql, cancellationToken: cancellationToken));
+            new CommandDefinition(sql, commandTimeout: _commandTimeout, cancellationToken: cancellationToken));
     }
 
     /// <summary>

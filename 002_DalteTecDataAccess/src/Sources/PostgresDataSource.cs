@@ -60,8 +60,8 @@ public sealed class PostgresDataSource : IDataSource
     /// <inheritdoc />
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
-        // Each call makes a new connection and drops any earlier one without closing or disposing
-        // it.
+        // Each call makes a new connection after closing and disposing any earlier one.
+        await DisconnectAsync(cancellationToken);
         _connection = new NpgsqlConnection(_connectionString);
         await _connection.OpenAsync(cancellationToken);
     }
@@ -156,7 +156,7 @@ public sealed class PostgresDataSource : IDataSource
         var sql = $"SELECT COUNT(*) FROM {QuoteIdentifier(tableName)}";
         // COUNT(*) returns a PostgreSQL bigint, which Dapper converts to int.
         return await _connection!.ExecuteScalarAsync<int>(
-            new CommandDefinition(sql, cancellationToken: cancellationToken));
+            new CommandDefinition(sql, commandTimeout: _commandTimeout, cancellationToken: cancellationToken));
     }
 
     /// <summary>

@@ -58,6 +58,7 @@ public sealed class SqlServerDataSource : IDataSource
     /// <inheritdoc />
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
+        await DisconnectAsync(cancellationToken);
         _connection = new SqlConnection(_connectionString);
         await _connection.OpenAsync(cancellationToken);
     }
@@ -140,12 +141,12 @@ public sealed class SqlServerDataSource : IDataSource
 
         var sql = $"SELECT COUNT(*) FROM {QuoteIdentifier(tableName)}";
         return await _connection!.ExecuteScalarAsync<int>(
-            new CommandDefinition(sql, cancellationToken: cancellationToken));
+            new CommandDefinition(sql, commandTimeout: _commandTimeout, cancellationToken: cancellationToken));
     }
 
     private async Task<IReadOnlyList<DataRecord>> ExecuteQueryAsync(string sql, CancellationToken cancellationToken)
     {
-        // Only these queries use the configured timeout. The metadata and count queries run with
+        // These queries and the count use the configured timeout. The metadata queries run with
         // the provider default.
         var results = await _connection!.QueryAsync(
             new CommandDefinition(sql, commandTimeout: _commandTimeout, cancellationToken: cancellationToken));

@@ -33,9 +33,8 @@ public sealed class SqliteDataSource : IDataSource
     public SqliteDataSource(string filePath, string? displayName = null)
     {
         ArgumentNullException.ThrowIfNull(filePath);
-        // The path goes into the connection string as is. A path containing ';' or '=' would
-        // change how the string is parsed.
-        _connectionString = $"Data Source={filePath}";
+        // The builder quotes the path, so a path containing ';' or '=' stays one value.
+        _connectionString = new SqliteConnectionStringBuilder { DataSource = filePath }.ConnectionString;
         // With no display name, the file name without its directory is used. The settings overload
         // uses the fixed "SQLite" instead.
         Name = displayName ?? Path.GetFileName(filePath);
@@ -61,8 +60,8 @@ public sealed class SqliteDataSource : IDataSource
     /// <inheritdoc />
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
-        // Each call makes a new connection and drops any earlier one without closing or disposing
-        // it.
+        // Each call makes a new connection after closing and disposing any earlier one.
+        await DisconnectAsync(cancellationToken);
         _connection = new SqliteConnection(_connectionString);
         await _connection.OpenAsync(cancellationToken);
     }
@@ -148,7 +147,7 @@ public sealed class SqliteDataSource : IDataSource
         var sql = $"SELECT COUNT(*) FROM {QuoteIdentifier(tableName)}";
         // SQLite returns COUNT(*) as a 64-bit integer, which Dapper converts to int.
         return await _connection!.ExecuteScalarAsync<int>(
-            new CommandDefinition(sql, cancellationToken: cancellationToken));
+            new CommandDefinition(sql, commandTimeout: _commandTimeout, cancellationToken: cancellationToken));
     }
 
     private static string QuoteIdentifier(string? name)
