@@ -103,6 +103,7 @@ public class CoreTests
         Assert.Equal("ROBERT OF MAIN STREET", preprocessor.Process("Mr. Bob, of the Main St.", options));
         Assert.Equal("JOHN SMITH", preprocessor.Process("Smith  John", new ColumnOptions { IgnoreWordOrder = true }));
         Assert.Equal("SMITH", preprocessor.Process("John Smith", new ColumnOptions { MatchingCharacters = -5 }));
+        Assert.Equal("5551234567", preprocessor.Process("(555) 123-4567", ColumnOptions.ForNumericIds));
     }
 
     [Fact]
@@ -111,6 +112,8 @@ public class CoreTests
         var engine = new SubstitutionEngine();
         Assert.Equal("doctor Jones", engine.Apply("Dr. Jones"));
         Assert.Equal("12 Oak street", engine.Apply("12 Oak St"));
+        Assert.Equal("12 Oak drive", engine.Apply("12 Oak Dr."));
+        Assert.Equal("John s car", engine.Apply("John's car"));
 
         var custom = new SubstitutionEngine(new[] { new SubstitutionRule(@"\bAcme\b", "ACME Corporation") });
         Assert.Equal("ACME Corporation", custom.Apply("Acme"));

@@ -251,7 +251,7 @@ namespace DalteTec.Core.Matching
                         _current += 2;
                         return;
                     }
-                    if (_current > 1 && CharAt(_current - 1) is 'A' or 'O' or 'U')
+                    if (_current > 0 && CharAt(_current - 1) is 'A' or 'O' or 'U')
                     {
                         _current += 2;
                         return;

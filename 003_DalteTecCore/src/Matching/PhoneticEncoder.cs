@@ -77,6 +77,8 @@ public static class PhoneticEncoder {
         // Skipping the first letter of a silent pair makes "KNIGHT" and "NIGHT" encode alike.
         if (n > 1 && StartsWithSilent(word))
             i = 1;
+        // The first letter coded, which for "AE" is the E.
+        int first = i;
 
         // The output is capped at six characters; the check runs before each letter, so "X"
         // appending "KS" can push it to seven.
@@ -86,7 +88,7 @@ public static class PhoneticEncoder {
             switch (c) {
                 case 'A' or 'E' or 'I' or 'O' or 'U':
                     // Vowels are coded only at the start of the word, and always as 'A'.
-                    if (i == 0)
+                    if (i == first)
                         result.Append('A');
                     i++;
                     break;

@@ -87,8 +87,8 @@ public sealed class TextPreprocessor
 		if( options.RemoveCustomWords )
 			result = RemoveCustomWords( result );
 
-		// RemoveDigits wins when both flags are set. Either way the removed characters become
-		// spaces, which the blank-collapsing step or RemoveAllBlanks later cleans up.
+		// RemoveDigits wins when both flags are set. Removed digits become spaces, which the
+		// blank-collapsing step or RemoveAllBlanks later cleans up; removed non-digits leave nothing.
 		if( options.RemoveDigits )
 			result = RemoveDigits( result );
 		else if( options.RemoveNonDigits )
@@ -185,7 +185,7 @@ public sealed class TextPreprocessor
 	/// Keeps only digit characters, removing all others.
 	/// </summary>
 	public static string RemoveNonDigits( string value )
-		=> NonDigitsRegex.Replace( value, " " );
+		=> NonDigitsRegex.Replace( value, "" );
 
 	/// <summary>
 	/// Collapses consecutive spaces into a single space.

@@ -98,9 +98,9 @@ public sealed partial class SubstitutionEngine
 		// rules run in list order, each on the output of the one before.
 		span[ 1 ] = new SubstitutionRule( @"\bMrs\.?\b", "missus" );
 		span[ 2 ] = new SubstitutionRule( @"\bMs\.?\b", "miss" );
-		// Dr also appears at index 26 as "drive", but this earlier rule rewrites every Dr to
-		// "doctor" first, so the later rule never sees a Dr.
-		span[ 3 ] = new SubstitutionRule( @"\bDr\.?\b", "doctor" );
+		// Dr also appears at index 26 as "drive". A Dr that follows a word, as in "12 Oak Dr", is
+		// left to that rule; any other Dr is the title.
+		span[ 3 ] = new SubstitutionRule( @"(?<!\w\s+)\bDr\.?\b", "doctor" );
 		span[ 4 ] = new SubstitutionRule( @"\bProf\.?\b", "professor" );
 		span[ 5 ] = new SubstitutionRule( @"\bJr\.?\b", "junior" );
 		span[ 6 ] = new SubstitutionRule( @"\bSr\.?\b", "senior" );
@@ -119,8 +119,9 @@ public sealed partial class SubstitutionEngine
 		// Directionals
 		span[ 14 ] = new SubstitutionRule( @"\bN\.?\b", "north" );
 		// Single letters are matched case-insensitively, so a lone "s" or "e" anywhere in the
-		// text, such as an initial, is expanded to a direction as well.
-		span[ 15 ] = new SubstitutionRule( @"\bS\.?\b", "south" );
+		// text, such as an initial, is expanded to a direction as well. The "s" after an
+		// apostrophe, as in "John's", is not.
+		span[ 15 ] = new SubstitutionRule( @"(?<!')\bS\.?\b", "south" );
 		span[ 16 ] = new SubstitutionRule( @"\bE\.?\b", "east" );
 		span[ 17 ] = new SubstitutionRule( @"\bW\.?\b", "west" );
 		span[ 18 ] = new SubstitutionRule( @"\bNE\.?\b", "northeast" );
