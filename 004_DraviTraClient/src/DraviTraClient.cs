@@ -60,10 +60,11 @@ namespace DraviTra.Client
         public IDraviTraClient WithBaseUrl(string baseUrl)
         {
             // The URL is validated before anything changes, so a rejected URL leaves the client
-            // unchanged.
+            // unchanged. The HttpClient refuses a new base address once it has sent a request, so
+            // that is set before the options.
             ValidateBaseUrl(baseUrl);
-            _options.BaseUrl = baseUrl;
             _http.BaseAddress = new Uri(baseUrl);
+            _options.BaseUrl = baseUrl;
             return this;
         }
 

@@ -39,6 +39,17 @@ public class LicenseClientTests
     }
 
     [Fact]
+    public async Task WithBaseUrl_AfterARequest_LeavesTheOptionsAsTheyWere()
+    {
+        var options = new DraviTraClientOptions();
+        var client = new DraviTraClient(options);
+        await client.ActivateAsync("ABCD-EFGH-IJKL", "user@example.com", "hw", "SeltevanEcho");
+
+        Assert.Throws<InvalidOperationException>(() => client.WithBaseUrl("https://localhost:5443"));
+        Assert.Equal(Environment.GetEnvironmentVariable("DRAVITRA_BASEURL"), options.BaseUrl);
+    }
+
+    [Fact]
     public void HardwareId_IsStableAndWellFormed()
     {
         var client = NewClient();
