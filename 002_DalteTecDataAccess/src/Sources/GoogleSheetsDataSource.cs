@@ -545,7 +545,7 @@ public sealed class GoogleSheetsDataSource : IDataSource
             return records.Count;
         }
 
-        // Find the sheet with matching name to get its grid properties
+        // A sheet of another name, or one without grid properties, counts 0
         var sheet = _spreadsheet!.Sheets.FirstOrDefault(s => s.Properties?.Title == tableName);
         if (sheet?.Properties?.GridProperties?.RowCount is null)
         {
