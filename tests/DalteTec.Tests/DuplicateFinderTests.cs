@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DalteTec.Tests;
 
-/// <summary>Find duplicates as MainWindow.4 runs it: records from a source through DuplicateFinder.</summary>
+/// <summary>Find duplicates as MainWindow.OnFindDuplicatesClicked runs it: records from a source through DuplicateFinder.</summary>
 [Collection("AppData")]
 public class DuplicateFinderTests
 {
