@@ -89,7 +89,7 @@ public partial class MainWindow
 
     #endregion
 
-    #region Reinvent V2 Data Source Setup — PostgreSQL
+    #region Data Source Setup — PostgreSQL
     /// <summary>
     /// Tests the PostgreSQL settings by listing tables; only a connection that returns at least one
     /// table is kept as the active source.
@@ -314,7 +314,7 @@ public partial class MainWindow
     }
     #endregion
 
-    #region Reinvent V2 Data Source Setup — MS Access
+    #region Data Source Setup — MS Access
     private async void OnBrowseAccessClicked(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog
@@ -511,7 +511,7 @@ public partial class MainWindow
     }
     #endregion
 
-    #region Reinvent V2 Data Source Setup — MySQL
+    #region Data Source Setup — MySQL
     /// <summary>
     /// Unlike the PostgreSQL test, the connection string and source type are stored before
     /// connecting and cleared again on failure, and an empty table list still counts as connected.
@@ -695,7 +695,7 @@ public partial class MainWindow
     }
     #endregion
 
-    #region Reinvent V2 Data Source Setup — SQLite
+    #region Data Source Setup — SQLite
     /// <summary>
     /// Opens a file picker for SQLite databases and loads the chosen file; cancelling leaves the
     /// current source unchanged.
