@@ -50,7 +50,7 @@ namespace DalteTec.Desktop
             _licenseService = serviceProvider.GetService(typeof(DalteTec.Desktop.Services.ILicenseClientService)) as DalteTec.Desktop.Services.ILicenseClientService;
             _appStateService = serviceProvider.GetService(typeof(DalteTec.Desktop.Services.IAppStateService)) as DalteTec.Desktop.Services.IAppStateService;
             _messageService = serviceProvider.GetService(typeof(DalteTec.Desktop.Services.IMessageService)) as DalteTec.Desktop.Services.IMessageService;
-            Loaded += new System.Windows.RoutedEventHandler(this.MainWindow_Loaded);
+            Loaded += MainWindow_Loaded;
         }
 
         /// <summary>
@@ -160,13 +160,13 @@ namespace DalteTec.Desktop
                     this._csvDelimiter = state.CsvDelimiter;
                     // Takes a copy, so later edits to this list do not change the loaded state
                     // object.
-                    this._availableColumns = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)state.AvailableColumns);
+                    this._availableColumns = state.AvailableColumns.ToList();
                     // Only "EXCEL" and "CSV" have UI restore here. Any other file type still
                     // restores the fields set above and enables step 2, but selects no data source
                     // option.
                     if (this._fileType == "EXCEL")
                     {
-                        this.DataSourceExcel.IsChecked = new bool?(true);
+                        this.DataSourceExcel.IsChecked = true;
                         this.ExcelConfigPanel.Visibility = System.Windows.Visibility.Visible;
                         this.CsvConfigPanel.Visibility = System.Windows.Visibility.Collapsed;
                         this.ExcelFilePathLabel.Text = System.IO.Path.GetFileName(state.LastFilePath);
@@ -177,22 +177,19 @@ namespace DalteTec.Desktop
                             // so sheets added or removed since the last run show up correctly.
                             using (DalteTec.DataAccess.Sources.ExcelDataSource dataSource = new DalteTec.DataAccess.Sources.ExcelDataSource(state.LastFilePath))
                             {
-                                await dataSource.ConnectAsync(new System.Threading.CancellationToken());
-                                System.Collections.Generic.IReadOnlyList<string> sheets = await dataSource.GetTablesAsync(new System.Threading.CancellationToken());
-                                await dataSource.DisconnectAsync(new System.Threading.CancellationToken());
+                                await dataSource.ConnectAsync();
+                                System.Collections.Generic.IReadOnlyList<string> sheets = await dataSource.GetTablesAsync();
+                                await dataSource.DisconnectAsync();
                                 this.ExcelSheetComboBox.Items.Clear();
-                                foreach (string sheet in (System.Collections.Generic.IEnumerable<string>)sheets)
+                                foreach (string sheet in sheets)
                                 {
-                                    System.Windows.Controls.ComboBoxItem comboBoxItem = new System.Windows.Controls.ComboBoxItem();
-                                    comboBoxItem.Content = (object)sheet;
-                                    comboBoxItem.Tag = (object)sheet;
-                                    System.Windows.Controls.ComboBoxItem comboBoxItem2 = comboBoxItem;
-                                    this.ExcelSheetComboBox.Items.Add((object)comboBoxItem2);
+                                    System.Windows.Controls.ComboBoxItem comboBoxItem = new System.Windows.Controls.ComboBoxItem { Content = sheet, Tag = sheet };
+                                    this.ExcelSheetComboBox.Items.Add(comboBoxItem);
                                     // The saved sheet is selected only if it still exists in the
                                     // file. If it is gone, no item is selected, but the ready
                                     // label below still shows the saved name.
                                     if (sheet == this._selectedSheet)
-                                        comboBoxItem2.IsSelected = true;
+                                        comboBoxItem.IsSelected = true;
                                 }
                                 this.ExcelSheetComboBox.IsEnabled = true;
                             }
@@ -200,27 +197,23 @@ namespace DalteTec.Desktop
                         catch
                         {
                             this.ExcelSheetComboBox.Items.Clear();
-                            System.Windows.Controls.ComboBoxItem comboBoxItem3 = new System.Windows.Controls.ComboBoxItem();
-                            comboBoxItem3.Content = (object)"-- Error reading file --";
-                            System.Windows.Controls.ComboBoxItem comboBoxItem4 = comboBoxItem3;
-                            comboBoxItem4.IsSelected = true;
-                            this.ExcelSheetComboBox.Items.Add((object)comboBoxItem4);
+                            this.ExcelSheetComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "-- Error reading file --", IsSelected = true });
                             this.ExcelSheetComboBox.IsEnabled = false;
                         }
                         this.SelectedFileLabel.Text = "Ready: " + System.IO.Path.GetFileName(state.LastFilePath) + " - " + this._selectedSheet;
                     }
                     else if (this._fileType == "CSV")
                     {
-                        this.DataSourceCsv.IsChecked = new bool?(true);
+                        this.DataSourceCsv.IsChecked = true;
                         this.ExcelConfigPanel.Visibility = System.Windows.Visibility.Collapsed;
                         this.CsvConfigPanel.Visibility = System.Windows.Visibility.Visible;
                         this.CsvFilePathLabel.Text = System.IO.Path.GetFileName(state.LastFilePath);
                         // The delimiter is matched against each item's Tag, not its display text.
                         // A saved delimiter with no matching item leaves the box selection
                         // unchanged.
-                        foreach (System.Windows.Controls.ComboBoxItem comboBoxItem in (System.Collections.IEnumerable)this.CsvDelimiterComboBox.Items)
+                        foreach (System.Windows.Controls.ComboBoxItem comboBoxItem in this.CsvDelimiterComboBox.Items)
                         {
-                            if (((System.Windows.FrameworkElement)comboBoxItem).Tag?.ToString() == this._csvDelimiter)
+                            if (comboBoxItem.Tag?.ToString() == this._csvDelimiter)
                             {
                                 comboBoxItem.IsSelected = true;
                                 break;
@@ -234,24 +227,24 @@ namespace DalteTec.Desktop
                     // default empty list stays, and step 3 state depends on UpdateStepStates.
                     if (state.ColumnConfigurations.Count > 0)
                     {
-                        this._columnConfigurations = System.Linq.Enumerable.ToList<DalteTec.Desktop.Views.ColumnConfiguration>(System.Linq.Enumerable.Select<DalteTec.Desktop.Services.ColumnConfigState, DalteTec.Desktop.Views.ColumnConfiguration>((System.Collections.Generic.IEnumerable<DalteTec.Desktop.Services.ColumnConfigState>)state.ColumnConfigurations, (System.Func<DalteTec.Desktop.Services.ColumnConfigState, DalteTec.Desktop.Views.ColumnConfiguration>)(c => ColumnConfigStateToColumnConfiguration(c))));
-                        System.Collections.Generic.List<DalteTec.Desktop.Views.ColumnConfiguration> list = System.Linq.Enumerable.ToList<DalteTec.Desktop.Views.ColumnConfiguration>(System.Linq.Enumerable.Where<DalteTec.Desktop.Views.ColumnConfiguration>((System.Collections.Generic.IEnumerable<DalteTec.Desktop.Views.ColumnConfiguration>)this._columnConfigurations, (System.Func<DalteTec.Desktop.Views.ColumnConfiguration, bool>)(c => c.IsSearchColumn)));
+                        this._columnConfigurations = state.ColumnConfigurations.Select(ColumnConfigStateToColumnConfiguration).ToList();
+                        System.Collections.Generic.List<DalteTec.Desktop.Views.ColumnConfiguration> searchColumns = this._columnConfigurations.Where(c => c.IsSearchColumn).ToList();
                         // The labels count search columns only. Saved configurations with no
                         // search column leave both labels at their defaults.
-                        if (list.Count > 0)
+                        if (searchColumns.Count > 0)
                         {
-                            this.ColumnsConfiguredLabel.Text = string.Format("{0} search column(s) configured", (object)list.Count);
+                            this.ColumnsConfiguredLabel.Text = string.Format("{0} search column(s) configured", searchColumns.Count);
                             this.AdvancedOptionsLabel.Text = "Advanced options configured";
                         }
                     }
-                    this.ThresholdSlider.Value = (double)state.SimilarityThreshold;
+                    this.ThresholdSlider.Value = state.SimilarityThreshold;
                     // Any output format other than "CSV", including null or unknown values, falls
                     // back to Excel.
                     if (state.OutputFormat == "CSV")
-                        this.OutputCsvRadio.IsChecked = new bool?(true);
+                        this.OutputCsvRadio.IsChecked = true;
                     else
-                        this.OutputExcelRadio.IsChecked = new bool?(true);
-                    this.IncludeExactMatchesCheckBox.IsChecked = new bool?(state.IncludeExactMatches);
+                        this.OutputExcelRadio.IsChecked = true;
+                    this.IncludeExactMatchesCheckBox.IsChecked = state.IncludeExactMatches;
                     // Runs after every restored value is set, so step enabling reflects the final
                     // restored selections.
                     this.UpdateStepStates();
@@ -274,7 +267,7 @@ namespace DalteTec.Desktop
                 if (database.option != null)
                 {
                     this._fileType = state.FileType;
-                    database.option.IsChecked = new bool?(true);
+                    database.option.IsChecked = true;
                     database.panel.Visibility = System.Windows.Visibility.Visible;
                 }
                 // A saved Google Sheets source replaces whatever the file branch above set. It
@@ -290,8 +283,8 @@ namespace DalteTec.Desktop
                     this._googleSheetsSelectedSheet = state.GoogleSheets.SelectedSheet;
                     // Any auth type other than exactly "Public" is treated as not public.
                     this._googleSheetsIsPublic = state.GoogleSheets.AuthType == "Public";
-                    this._availableColumns = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)state.AvailableColumns);
-                    this.DataSourceGoogleSheets.IsChecked = new bool?(true);
+                    this._availableColumns = state.AvailableColumns.ToList();
+                    this.DataSourceGoogleSheets.IsChecked = true;
                     this.GoogleSheetsConfigPanel.Visibility = System.Windows.Visibility.Visible;
                     this.ExcelConfigPanel.Visibility = System.Windows.Visibility.Collapsed;
                     this.CsvConfigPanel.Visibility = System.Windows.Visibility.Collapsed;
@@ -299,18 +292,18 @@ namespace DalteTec.Desktop
                     // No connection is attempted on start. The user must reconnect before the
                     // sheet list reflects the live spreadsheet.
                     this.GoogleSheetsConnectionStatusLabel.Text = "Previously connected - click to reconnect";
-                    this.GoogleSheetsConnectionStatusLabel.Foreground = (System.Windows.Media.Brush)this.FindResource((object)"TextSecondaryBrush");
+                    this.GoogleSheetsConnectionStatusLabel.Foreground = (System.Windows.Media.Brush)this.FindResource("TextSecondaryBrush");
                     if (!string.IsNullOrEmpty(state.GoogleSheets.SelectedSheet))
                     {
                         // The box holds only the saved sheet name until a reconnect loads the real
                         // list.
                         this.GoogleSheetsSheetComboBox.Items.Clear();
-                        System.Windows.Controls.ItemCollection items = this.GoogleSheetsSheetComboBox.Items;
-                        System.Windows.Controls.ComboBoxItem comboBoxItem = new System.Windows.Controls.ComboBoxItem();
-                        comboBoxItem.Content = (object)state.GoogleSheets.SelectedSheet;
-                        comboBoxItem.Tag = (object)state.GoogleSheets.SelectedSheet;
-                        comboBoxItem.IsSelected = true;
-                        items.Add((object)comboBoxItem);
+                        this.GoogleSheetsSheetComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem
+                        {
+                            Content = state.GoogleSheets.SelectedSheet,
+                            Tag = state.GoogleSheets.SelectedSheet,
+                            IsSelected = true
+                        });
                         this.GoogleSheetsSheetComboBox.IsEnabled = true;
                         this.SelectedFileLabel.Text = "Ready: Google Sheets - " + state.GoogleSheets.SelectedSheet;
                     }
@@ -322,20 +315,20 @@ namespace DalteTec.Desktop
                         this.Step2Border.IsEnabled = true;
                         if (state.ColumnConfigurations.Count > 0)
                         {
-                            this._columnConfigurations = System.Linq.Enumerable.ToList<DalteTec.Desktop.Views.ColumnConfiguration>(System.Linq.Enumerable.Select<DalteTec.Desktop.Services.ColumnConfigState, DalteTec.Desktop.Views.ColumnConfiguration>((System.Collections.Generic.IEnumerable<DalteTec.Desktop.Services.ColumnConfigState>)state.ColumnConfigurations, (System.Func<DalteTec.Desktop.Services.ColumnConfigState, DalteTec.Desktop.Views.ColumnConfiguration>)(c => ColumnConfigStateToColumnConfiguration(c))));
-                            System.Collections.Generic.List<DalteTec.Desktop.Views.ColumnConfiguration> list = System.Linq.Enumerable.ToList<DalteTec.Desktop.Views.ColumnConfiguration>(System.Linq.Enumerable.Where<DalteTec.Desktop.Views.ColumnConfiguration>((System.Collections.Generic.IEnumerable<DalteTec.Desktop.Views.ColumnConfiguration>)this._columnConfigurations, (System.Func<DalteTec.Desktop.Views.ColumnConfiguration, bool>)(c => c.IsSearchColumn)));
-                            if (list.Count > 0)
+                            this._columnConfigurations = state.ColumnConfigurations.Select(ColumnConfigStateToColumnConfiguration).ToList();
+                            System.Collections.Generic.List<DalteTec.Desktop.Views.ColumnConfiguration> searchColumns = this._columnConfigurations.Where(c => c.IsSearchColumn).ToList();
+                            if (searchColumns.Count > 0)
                             {
-                                this.ColumnsConfiguredLabel.Text = string.Format("{0} search column(s) configured", (object)list.Count);
+                                this.ColumnsConfiguredLabel.Text = string.Format("{0} search column(s) configured", searchColumns.Count);
                                 this.AdvancedOptionsLabel.Text = "Advanced options configured";
                             }
                         }
-                        this.ThresholdSlider.Value = (double)state.SimilarityThreshold;
+                        this.ThresholdSlider.Value = state.SimilarityThreshold;
                         if (state.OutputFormat == "CSV")
-                            this.OutputCsvRadio.IsChecked = new bool?(true);
+                            this.OutputCsvRadio.IsChecked = true;
                         else
-                            this.OutputExcelRadio.IsChecked = new bool?(true);
-                        this.IncludeExactMatchesCheckBox.IsChecked = new bool?(state.IncludeExactMatches);
+                            this.OutputExcelRadio.IsChecked = true;
+                        this.IncludeExactMatchesCheckBox.IsChecked = state.IncludeExactMatches;
                         this.UpdateStepStates();
                     }
                 }
@@ -381,17 +374,14 @@ namespace DalteTec.Desktop
                             // throws, the buttons stay visible but the summary label keeps its
                             // previous text.
                             DalteTec.Desktop.Models.ReviewProgress progress = await service.GetProgressAsync(state.LastReviewSessionId);
-                            this.ResultsSummaryLabel.Text = string.Format("Previous session: {0} groups to review ({1} reviewed). Click 'Review Duplicates' to continue.", (object)session.NeedsReviewCount, (object)progress.GroupsReviewed);
-                            DalteTec.Desktop.Services.IMessageService? messageService = this._messageService;
-                            if (messageService == null)
-                                return;
-                            messageService.AddInfo("Restored review session from " + session.CreatedAt.ToString("g"));
+                            this.ResultsSummaryLabel.Text = string.Format("Previous session: {0} groups to review ({1} reviewed). Click 'Review Duplicates' to continue.", session.NeedsReviewCount, progress.GroupsReviewed);
+                            this._messageService?.AddInfo("Restored review session from " + session.CreatedAt.ToString("g"));
                         }
                         else if (session != null && session.Status == "completed")
                         {
                             // A completed session is removed from persisted state so it is not
                             // looked up again on every start. The results file path is kept.
-                            state.LastReviewSessionId = (string)null;
+                            state.LastReviewSessionId = null;
                             if (this._appStateService != null)
                                 await this._appStateService.SaveStateAsync(state);
                         }
@@ -414,8 +404,8 @@ namespace DalteTec.Desktop
                 if (this._appStateService != null)
                 {
                     DalteTec.Desktop.Services.AppState state = await this._appStateService.GetStateAsync() ?? new DalteTec.Desktop.Services.AppState();
-                    state.LastReviewSessionId = (string)null;
-                    state.LastResultsFilePath = (string)null;
+                    state.LastReviewSessionId = null;
+                    state.LastResultsFilePath = null;
                     await this._appStateService.SaveStateAsync(state);
                 }
             }
@@ -439,9 +429,9 @@ namespace DalteTec.Desktop
                 this._customSqlQuery = state.SqlServer.CustomSqlQuery;
                 // Auth type is matched on item Tag. An unknown saved value leaves the current
                 // selection, which may not agree with the restored username field.
-                foreach (System.Windows.Controls.ComboBoxItem comboBoxItem in (System.Collections.IEnumerable)this.SqlAuthTypeComboBox.Items)
+                foreach (System.Windows.Controls.ComboBoxItem comboBoxItem in this.SqlAuthTypeComboBox.Items)
                 {
-                    if (((System.Windows.FrameworkElement)comboBoxItem).Tag?.ToString() == state.SqlServer.AuthType)
+                    if (comboBoxItem.Tag?.ToString() == state.SqlServer.AuthType)
                     {
                         comboBoxItem.IsSelected = true;
                         break;
