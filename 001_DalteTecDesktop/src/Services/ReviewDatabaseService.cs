@@ -19,7 +19,7 @@ public class ReviewDatabaseService : IReviewDatabaseService
     private const string All100Percent = "All100Percent";
     private const string NeedsReview = "NeedsReview";
     /// <summary>The score at and above which MainWindow counts a match as exact.</summary>
-    private const double ExactMatchScore = 0.995;
+    internal const double ExactMatchScore = 0.995;
 
     private const string Schema = """
         CREATE TABLE IF NOT EXISTS sessions (

@@ -155,8 +155,8 @@ namespace DalteTec.Desktop.Views
             LblNormalized2.Text = !string.IsNullOrEmpty(normalized2) ? normalized2 : "(empty)";
 
             // Compute trigrams
-            var t1 = TrigramGenerator.GenerateList(normalized1, 3);
-            var t2 = TrigramGenerator.GenerateList(normalized2, 3);
+            var t1 = TrigramGenerator.GenerateList(normalized1, TrigramGenerator.DefaultNgramSize);
+            var t2 = TrigramGenerator.GenerateList(normalized2, TrigramGenerator.DefaultNgramSize);
 
             var set1 = new HashSet<string>(t1, StringComparer.Ordinal);
             // Every entry in t2 that also occurs in t1 is counted, so duplicates in t2 count once
@@ -167,7 +167,7 @@ namespace DalteTec.Desktop.Views
             int total = t1.Count + t2.Count - matching.Count;
 
             // Calculate score
-            var triScore = SimilarityScorer.CalculateTrigramSimilarityWithDetails(normalized1, normalized2).Item1;
+            var triScore = SimilarityScorer.CalculateTrigramSimilarityWithDetails(normalized1, normalized2).score;
             var jwScore = SimilarityScorer.CalculateJaroWinklerSimilarity(normalized1, normalized2, 0.1);
             var score = SimilarityScorer.CalculateBestSimilarity(normalized1, normalized2);
 

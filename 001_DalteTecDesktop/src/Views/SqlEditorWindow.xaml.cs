@@ -216,7 +216,7 @@ namespace DalteTec.Desktop.Views
                         {
                             await pgDataSource.ConnectAsync();
                             var result = await pgDataSource.TestQueryAsync(testQuery);
-                            columns = result.Item1;
+                            columns = result.Columns;
                             await pgDataSource.DisconnectAsync();
                         }
                         break;
@@ -226,7 +226,7 @@ namespace DalteTec.Desktop.Views
                         {
                             await accessDataSource.ConnectAsync();
                             var result = await accessDataSource.TestQueryAsync(testQuery);
-                            columns = result.Item1;
+                            columns = result.Columns;
                             await accessDataSource.DisconnectAsync();
                         }
                         break;
@@ -236,7 +236,7 @@ namespace DalteTec.Desktop.Views
                         {
                             await mySqlDataSource.ConnectAsync();
                             var result = await mySqlDataSource.TestQueryAsync(testQuery);
-                            columns = result.Item1;
+                            columns = result.Columns;
                             await mySqlDataSource.DisconnectAsync();
                         }
                         break;
@@ -246,7 +246,7 @@ namespace DalteTec.Desktop.Views
                         {
                             await sqliteDataSource.ConnectAsync();
                             var result = await sqliteDataSource.TestQueryAsync(testQuery);
-                            columns = result.Item1;
+                            columns = result.Columns;
                             await sqliteDataSource.DisconnectAsync();
                         }
                         break;
@@ -256,7 +256,7 @@ namespace DalteTec.Desktop.Views
                         {
                             await odbcDataSource.ConnectAsync();
                             var result = await odbcDataSource.TestQueryAsync(testQuery);
-                            columns = result.Item1;
+                            columns = result.Columns;
                             await odbcDataSource.DisconnectAsync();
                         }
                         break;
@@ -268,7 +268,7 @@ namespace DalteTec.Desktop.Views
                         {
                             await sqlDataSource.ConnectAsync();
                             var result = await sqlDataSource.TestQueryAsync(testQuery);
-                            columns = result.Item1;
+                            columns = result.Columns;
                             await sqlDataSource.DisconnectAsync();
                         }
                         break;
@@ -286,7 +286,7 @@ namespace DalteTec.Desktop.Views
                 _columns = new List<string>(columns);
                 // At most five names are listed, with "..." added after the fifth. For example, 7
                 // columns show "Found 7 column(s): a, b, c, d, e...".
-                QueryStatusLabel.Text = $"Query valid! Found {columns.Count} column(s): {string.Join(", ", System.Linq.Enumerable.Take(columns, 5))}{(columns.Count > 5 ? "..." : "")}";
+                QueryStatusLabel.Text = $"Query valid! Found {columns.Count} column(s): {string.Join(", ", columns.Take(5))}{(columns.Count > 5 ? "..." : "")}";
                 QueryStatusLabel.Foreground = (System.Windows.Media.Brush)FindResource("SuccessBrush");
 
                 BtnUseQuery.IsEnabled = true;
