@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         _odbcCustomSqlQuery = null;
         
         // Reset Google Sheets selections
-        _googleSheetsSpreadsheetId = null;
+        _googleSheetsSpreadsheetUrl = null;
         _googleSheetsSelectedSheet = "";
         // Google Sheets access goes back to its default of public after a reset.
         _googleSheetsIsPublic = true;

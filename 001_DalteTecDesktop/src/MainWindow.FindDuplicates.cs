@@ -147,8 +147,8 @@ public partial class MainWindow : Window
             // Get similarity threshold
             var similarityThreshold = ThresholdSlider.Value / 100.0;
 
-            // Filter out ID columns from configurations
-            var columnConfigsNoId = _columnConfigurations.Select(c => new Services.ColumnConfig
+            // The finder takes its own copy of each column configuration
+            var columnConfigs = _columnConfigurations.Select(c => new Services.ColumnConfig
             {
                 ColumnName = c.ColumnName,
                 IsSearchColumn = c.IsSearchColumn,
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
             
             var result = await finder.FindDuplicatesAsync(
                 records,
-                columnConfigsNoId,
+                columnConfigs,
                 similarityThreshold,
                 threadCount,
                 progress,

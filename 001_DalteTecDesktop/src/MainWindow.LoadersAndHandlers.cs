@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             "SQLITE" => ((IDataSource)new SqliteDataSource(_sqliteFilePath), _sqliteSelectedTable, _sqliteCustomSqlQuery),
             "ODBC" => ((IDataSource)new OdbcDataSource(_odbcConnectionString), _odbcSelectedTable, _odbcCustomSqlQuery),
             "GOOGLESHEETS" => ((IDataSource)(_googleSheetsIsPublic
-                ? GoogleSheetsDataSource.CreatePublic(_googleSheetsSpreadsheetId)
+                ? GoogleSheetsDataSource.CreatePublic(_googleSheetsSpreadsheetUrl)
                 : CreateGoogleSheetsWithOAuth()), _googleSheetsSelectedSheet, (string?)null),
             _ => throw new InvalidOperationException($"Unknown data source: {_fileType}")
         };
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
     private GoogleSheetsDataSource CreateGoogleSheetsWithOAuth()
     {
         var (clientId, clientSecret) = GetGoogleOAuthCredentials();
-        return GoogleSheetsDataSource.CreateWithOAuth(_googleSheetsSpreadsheetId, clientId, clientSecret);
+        return GoogleSheetsDataSource.CreateWithOAuth(_googleSheetsSpreadsheetUrl, clientId, clientSecret);
     }
 
     /// <summary>The folder for results files, under the app-data directory; made when missing.</summary>

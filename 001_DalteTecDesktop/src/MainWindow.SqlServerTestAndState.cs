@@ -185,7 +185,7 @@ namespace DalteTec.Desktop
 
                 state.GoogleSheets = new GoogleSheetsSettings
                 {
-                    SpreadsheetUrl = _googleSheetsSpreadsheetId ?? "",
+                    SpreadsheetUrl = _googleSheetsSpreadsheetUrl ?? "",
                     AuthType = _googleSheetsIsPublic ? "Public" : "OAuth",
                     SelectedSheet = _googleSheetsSelectedSheet
                 };
@@ -203,7 +203,7 @@ namespace DalteTec.Desktop
                 return;
 
             _googleSheetsSelectedSheet = (GoogleSheetsSheetComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
-            if (string.IsNullOrEmpty(_googleSheetsSelectedSheet) || string.IsNullOrEmpty(_googleSheetsSpreadsheetId))
+            if (string.IsNullOrEmpty(_googleSheetsSelectedSheet) || string.IsNullOrEmpty(_googleSheetsSpreadsheetUrl))
                 return;
 
             try
@@ -211,7 +211,7 @@ namespace DalteTec.Desktop
                 await ShowDataSourceLoadingAsync("Reading Google Sheets columns...");
                 GoogleSheetsConnectionStatusLabel.Text = "Loading columns...";
 
-                var spreadsheetId = _googleSheetsSpreadsheetId;
+                var spreadsheetId = _googleSheetsSpreadsheetUrl;
                 var sheet = _googleSheetsSelectedSheet;
                 var isPublic = _googleSheetsIsPublic;
                 var credentials = isPublic ? (null, null) : GetGoogleOAuthCredentials();

@@ -374,7 +374,7 @@ public partial class MainWindow : Window
             // The field holds the URL the user entered, not an ID parsed from it. It is set only
             // after the connection and sheet listing succeed, so a failed attempt leaves the
             // previous connection's values in place.
-            _googleSheetsSpreadsheetId = spreadsheetUrl;
+            _googleSheetsSpreadsheetUrl = spreadsheetUrl;
             _googleSheetsIsPublic = true;
             _fileType = "GOOGLESHEETS";
 
@@ -457,7 +457,7 @@ public partial class MainWindow : Window
             var spreadsheetName = dataSource.Name;
             await dataSource.DisconnectAsync();
 
-            _googleSheetsSpreadsheetId = spreadsheetUrl;
+            _googleSheetsSpreadsheetUrl = spreadsheetUrl;
             // This records whether the spreadsheet was reached without sign-in or through the
             // signed-in path.
             _googleSheetsIsPublic = false;
@@ -625,7 +625,7 @@ public partial class MainWindow : Window
         }
         else if (_fileType == "GOOGLESHEETS")
         {
-            if (string.IsNullOrEmpty(_googleSheetsSpreadsheetId))
+            if (string.IsNullOrEmpty(_googleSheetsSpreadsheetUrl))
             {
                 MessageBox.Show("Please connect to a Google Sheet first.", "No Connection", 
                     MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -33,7 +33,7 @@ namespace DalteTec.Desktop
         private string _odbcConnectionString;
         private string _odbcSelectedTable = "";
         private string _odbcCustomSqlQuery;
-        private string _googleSheetsSpreadsheetId;
+        private string _googleSheetsSpreadsheetUrl;
         private string _googleSheetsSelectedSheet = "";
         private bool _googleSheetsIsPublic = true;
         private string _googleSheetsCustomQuery;
@@ -277,9 +277,7 @@ namespace DalteTec.Desktop
                 if (state.FileType == "GOOGLESHEETS" && state.GoogleSheets != null && !string.IsNullOrEmpty(state.GoogleSheets.SpreadsheetUrl))
                 {
                     this._fileType = "GOOGLESHEETS";
-                    // The field named as an ID is given the full saved URL, the same value shown
-                    // in the URL box.
-                    this._googleSheetsSpreadsheetId = state.GoogleSheets.SpreadsheetUrl;
+                    this._googleSheetsSpreadsheetUrl = state.GoogleSheets.SpreadsheetUrl;
                     this._googleSheetsSelectedSheet = state.GoogleSheets.SelectedSheet;
                     // Any auth type other than exactly "Public" is treated as not public.
                     this._googleSheetsIsPublic = state.GoogleSheets.AuthType == "Public";
@@ -486,7 +484,7 @@ namespace DalteTec.Desktop
             if (state.GoogleSheets == null)
                 return;
             this.GoogleSheetsUrlTextBox.Text = state.GoogleSheets.SpreadsheetUrl;
-            this._googleSheetsSpreadsheetId = state.GoogleSheets.SpreadsheetUrl;
+            this._googleSheetsSpreadsheetUrl = state.GoogleSheets.SpreadsheetUrl;
             this._googleSheetsSelectedSheet = state.GoogleSheets.SelectedSheet;
             this._googleSheetsIsPublic = state.GoogleSheets.AuthType == "Public";
         }

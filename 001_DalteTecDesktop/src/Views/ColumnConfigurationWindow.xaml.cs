@@ -15,7 +15,7 @@ namespace DalteTec.Desktop.Views;
 /// </summary>
 public partial class ColumnConfigurationWindow : Window
 {
-    private readonly string _filePath;
+    private readonly string _dataSourceName;
     private readonly string _fileType;
 
     /// <summary>
@@ -29,17 +29,17 @@ public partial class ColumnConfigurationWindow : Window
     public bool WasSaved { get; private set; }
 
     public ColumnConfigurationWindow(
-        string filePath,
+        string dataSourceName,
         string fileType,
         IEnumerable<string> columnNames,
         IEnumerable<ColumnConfiguration>? existingConfig = null)
     {
         InitializeComponent();
 
-        _filePath = filePath;
-        // Upper-cased for the label only; the casing of the path is kept.
+        _dataSourceName = dataSourceName;
+        // Upper-cased for the label only; the casing of the name is kept.
         _fileType = fileType.ToUpperInvariant();
-        FileInfoLabel.Text = $"{_fileType}: {filePath}";
+        FileInfoLabel.Text = $"{_fileType}: {dataSourceName}";
 
         // When a saved configuration is given, columnNames is ignored. Copies are added, so edits
         // here reach the caller only through Columns after a save.
