@@ -191,9 +191,6 @@ public sealed class DuplicateDetector
     /// </summary>
     private void GenerateTrigramsForRecords(List<ProcessedRecord> records)
     {
-        // Trigram size used for per-field trigrams and for record signatures alike.
-        const int trigramThreshold = 3;
-
         if (_options.EnableParallelProcessing && records.Count >= _options.ParallelThreshold)
         {
             var parallelOptions = CreateParallelOptions();
@@ -208,7 +205,7 @@ public sealed class DuplicateDetector
 
                 foreach (var (fieldName, value) in record.ProcessedFields)
                 {
-                    var trigrams = TrigramGenerator.GenerateWithDuplicates(value, trigramThreshold);
+                    var trigrams = TrigramGenerator.GenerateWithDuplicates(value, TrigramGenerator.DefaultNgramSize);
                     // Each record's dictionaries are written only by the task handling that
                     // record.
                     record.FieldTrigrams[fieldName] = trigrams;
@@ -233,7 +230,7 @@ public sealed class DuplicateDetector
 
                 foreach (var (fieldName, value) in record.ProcessedFields)
                 {
-                    var trigrams = TrigramGenerator.GenerateWithDuplicates(value, trigramThreshold);
+                    var trigrams = TrigramGenerator.GenerateWithDuplicates(value, TrigramGenerator.DefaultNgramSize);
                     record.FieldTrigrams[fieldName] = trigrams;
 
                     // Generate phonetic code if needed
@@ -364,7 +361,7 @@ public sealed class DuplicateDetector
         else
         {
             var matchesFound = 0;
-            var pairsProcessed = 0L;
+            var recordsProcessed = 0L;
 
             for (int i = 0; i < records.Count; i++)
             {
@@ -401,10 +398,10 @@ public sealed class DuplicateDetector
                     }
                 }
 
-                pairsProcessed++;
-                if (pairsProcessed % 100 == 0)
+                recordsProcessed++;
+                if (recordsProcessed % 100 == 0)
                 {
-                    var actualPairs = pairsProcessed * (records.Count - 1) / 2;
+                    var actualPairs = recordsProcessed * (records.Count - 1) / 2;
                     ReportProgress(DetectionPhase.Comparing, actualPairs, totalPairs, matchesFound);
                 }
             }
@@ -700,7 +697,7 @@ public sealed class DuplicateDetector
         // Joining fields with spaces lets the signature include trigrams that span field
         // boundaries.
         var combinedText = string.Join(" ", record.ProcessedFields.Values);
-        record.SignatureTrigrams = TrigramGenerator.Generate(combinedText, 3);
+        record.SignatureTrigrams = TrigramGenerator.Generate(combinedText, TrigramGenerator.DefaultNgramSize);
     }
 
     private sealed class ProcessedRecord
