@@ -5,7 +5,7 @@ namespace DalteTec.Core.Detection;
 using System.Threading;
 
 /// <summary>
-/// Objecte Options Configuration for detection of duplicates operations.
+/// Options for a run of duplicate detection.
 /// </summary>
 public sealed class DetectionOptions
 {

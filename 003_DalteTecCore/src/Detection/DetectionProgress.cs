@@ -1,7 +1,7 @@
 namespace DalteTec.Core.Detection;
 
 /// <summary>
-/// Objecte Result DetectionProgress for detection of duplicates operations.
+/// Progress of a run of duplicate detection, as DuplicateDetector reports it.
 /// </summary>
 public sealed class DetectionProgress{
     /// <summary>
