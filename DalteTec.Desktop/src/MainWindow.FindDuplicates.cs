@@ -228,7 +228,7 @@ public partial class MainWindow : Window
                 foreach (var group in result.Groups)
                 {
                     // Keep group only if it has at least one non-exact match (score < 1.0)
-                    if (group.Records.Any(r => r.MatchScore < ReviewDatabaseService.ExactMatchScore)) // Use 0.995 to account for floating point
+                    if (group.Records.Any(r => r.MatchScore < ReviewDatabaseService.ExactMatchScore)) // 0.995, not 1.0, to allow for floating point
                     {
                         filteredGroups.Add(group);
                     }
